@@ -2164,13 +2164,13 @@ namespace EZLink.Services
                         if (_tcpSessions.TryAdd(key, session))
                         {
                             AddLog($"[NAT-TCP] New Session: {key}");
-                            _ = session.HandlePacket(packet, offset, payloadLen);
+                            session.HandlePacket(packet, offset, payloadLen);
                         }
                     }
                 }
                 else
                 {
-                    _ = session.HandlePacket(packet, offset, payloadLen);
+                    session.HandlePacket(packet, offset, payloadLen);
                 }
 
                 if (_tcpSessions.Count > 20)

@@ -31,8 +31,8 @@ namespace EZLink.Services.Clipboard.Native
         [DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         private static extern uint RegisterClipboardFormat(string lpszFormat);
 
-        [DllImport("ole32.dll")]
-        private static extern int OleSetClipboard(IDataObjectAot pDataObj);
+        [LibraryImport("ole32.dll")]
+        private static partial int OleSetClipboard(IDataObjectAot pDataObj);
 
         [DllImport("kernel32.dll")]
         private static extern nint GlobalAlloc(uint uFlags, nuint dwBytes);
@@ -146,6 +146,34 @@ namespace EZLink.Services.Clipboard.Native
             if (hGlobal == nint.Zero) return nint.Zero;
             nint ptr = GlobalLock(hGlobal);
             try { Marshal.WriteInt32(ptr, 5); } // DROPEFFECT_COPY = 1 | DROPEFFECT_LINK = 4 -> 5
+            finally { GlobalUnlock(hGlobal); }
+            return hGlobal;
+        }
+
+        /// <summary>
+        /// A FILEGROUPDESCRIPTORW: the file count, then one 592-byte FILEDESCRIPTORW per file whose
+        /// flags (FD_FILESIZE | FD_PROGRESSUI) say that the size at offsets 64 (high) and 68 (low)
+        /// is valid, with the UTF-16 name at offset 72, at most 259 characters and zero-ended.
+        /// </summary>
+        private nint GetFileGroupDescriptorHGlobal()
+        {
+            const int descriptorSize = 592;
+            nint hGlobal = GlobalAlloc(GHND, (nuint)(4 + descriptorSize * _files.Count));
+            if (hGlobal == nint.Zero) return nint.Zero;
+            nint ptr = GlobalLock(hGlobal);
+            try
+            {
+                Marshal.WriteInt32(ptr, _files.Count);
+                for (int i = 0; i < _files.Count; i++)
+                {
+                    nint descriptor = ptr + 4 + i * descriptorSize;
+                    Marshal.WriteInt32(descriptor, 0x4040);
+                    Marshal.WriteInt32(descriptor + 64, (int)(_files[i].Size >> 32));
+                    Marshal.WriteInt32(descriptor + 68, (int)(_files[i].Size & 0xFFFFFFFF));
+                    var name = _files[i].Name.ToCharArray(0, Math.Min(_files[i].Name.Length, 259));
+                    Marshal.Copy(name, 0, descriptor + 72, name.Length);
+                }
+            }
             finally { GlobalUnlock(hGlobal); }
             return hGlobal;
         }
