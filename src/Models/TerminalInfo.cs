@@ -20,6 +20,7 @@ namespace EZLink.Models
         public DateTime LastSeen { get; set; }
         public string PublicEndpointStr { get; set; } = "";
         public string LocalEndpointStr { get; set; } = "";
+        public string Remark { get; set; } = "";
 
         [JsonIgnore] public DateTime LocalLastSeen { get; set; }
         [JsonIgnore] public DateTime DiscoveryTime { get; set; }

@@ -1,0 +1,142 @@
+using System;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using EZLink.Common;
+using EZLink.Services;
+using StandIn;
+using Xunit;
+
+namespace Tests
+{
+    public class NetworkJobTests
+    {
+        [Fact]
+        public void NetworkCommandsComeBackAsEvents()
+        {
+            using var lab = new Lab();
+            var owner = lab.Client("ctl", controller: true);
+            var dev = lab.Client("dev");
+            Lab.Connected(owner); Lab.Connected(dev);
+            owner.CreateNetwork("home", "secret");
+            var id = lab.Event(owner, "CREATED");
+
+            dev.JoinNetworkOpen(id);
+            Assert.Equal("该组网需要密钥", lab.Event(dev, "ERROR"));
+            dev.JoinNetwork(id, "wrong");
+            Assert.Equal("密钥错误", lab.Event(dev, "ERROR"));
+            dev.JoinNetwork(id, "secret");
+            Assert.Equal(id, lab.Event(dev, "JOINED"));
+            Lab.WaitUntil(() => dev.IsConnected && dev.Terminals.Count == 2, "reconnect into the network");
+
+            dev.ListNetworks();
+            Assert.Equal(id + ",home,2", lab.Event(dev, "LIST"));
+            dev.SwitchNetwork("000000");
+            Assert.Equal("组网不存在", lab.Event(dev, "ERROR"));
+            dev.SwitchNetwork(id);
+            Assert.Equal(id, lab.Event(dev, "SWITCHED"));
+            Lab.WaitUntil(() => dev.IsConnected && dev.Terminals.Count == 2, "reconnect after switch");
+
+            owner.LeaveNetwork(id);
+            Assert.Equal(id, lab.Event(owner, "LEFT"));
+            Assert.Equal(id + ":组网已解散", lab.Event(dev, "RESET"));
+            Assert.Equal("", owner.ActiveNetworkId);
+        }
+
+        [Fact]
+        public void MembersShowEachOtherAndOfflineWhenOneStops()
+        {
+            using var lab = new Lab();
+            var ctl = lab.Client("ctl", controller: true);
+            var dev = lab.Client("dev");
+            lab.Network(ctl, dev);
+            var seen = ctl.Terminals.Single(t => t.DeviceSN == "dev");
+            Assert.Equal(("name-dev", false, "Connected", dev.VirtualIp), (seen.DeviceName, seen.IsController, seen.Status, seen.VirtualIp));
+            Lab.WaitUntil(() => dev.Peers.TryGetValue(ctl.VirtualIp, out var p) && p.DeviceSN == "ctl-C" && p.IsController, "controller among the peers");
+            Lab.WaitUntil(() => ctl.Peers.TryGetValue(dev.VirtualIp, out var p) && p.DeviceName == "name-dev", "managed client among the peers");
+
+            dev.Stop();
+            Lab.WaitUntil(() => ctl.Peers[dev.VirtualIp].Status == "Offline" && ctl.Terminals.Single(t => t.DeviceSN == "dev").Status == "Offline", "offline");
+        }
+
+        [Fact]
+        public void RemarkReachesTheRecord()
+        {
+            using var lab = new Lab();
+            var a = lab.Client("a");
+            var b = lab.Client("b");
+            lab.Network(a, b);
+            a.TrySetTerminalRemark("b", "办公室");
+            Lab.WaitUntil(() => b.Terminals.Any(t => t.DeviceSN == "b" && t.Remark == "办公室"), "remark in TERMINALS");
+        }
+
+        [Fact]
+        public void RemoteDesktopPayloadCrossesTheRelay()
+        {
+            using var lab = new Lab();
+            var a = lab.Client("a");
+            var b = lab.Client("b");
+            lab.Network(a, b);
+            var got = new TaskCompletionSource<(string, string)>();
+            b.OnRemoteDesktopPacket += (vip, data) => got.TrySetResult((vip, Encoding.UTF8.GetString(data)));
+            a.SendRemoteDesktopPacket(b.VirtualIp, Encoding.UTF8.GetBytes("frame-1"));
+            Assert.True(got.Task.Wait(10000));
+            Assert.Equal((a.VirtualIp, "frame-1"), got.Task.Result);
+            Assert.Equal(1, lab.Server.RelayedPackets);
+        }
+
+        [Fact]
+        public void ControllerAndManagedClientGoDirect()
+        {
+            using var lab = new Lab();
+            var ctl = lab.Client("ctl", controller: true);
+            var dev = lab.Client("dev");
+            lab.Network(ctl, dev);
+            Lab.WaitUntil(() => ctl.P2PConnectionCount == 1 && dev.P2PConnectionCount == 1, "P2P verified on both sides");
+            Thread.Sleep(2500);
+            Assert.True(ctl.Peers[dev.VirtualIp].Latency >= 0);
+
+            var got = new TaskCompletionSource<(string, string)>();
+            dev.OnRemoteDesktopPacket += (vip, data) => got.TrySetResult((vip, Encoding.UTF8.GetString(data)));
+            int relayed = lab.Server.RelayedPackets;
+            ctl.SendRemoteDesktopPacket(dev.VirtualIp, Encoding.UTF8.GetBytes("direct"));
+            Assert.True(got.Task.Wait(10000));
+            Assert.Equal((ctl.VirtualIp, "direct"), got.Task.Result);
+            Assert.Equal(relayed, lab.Server.RelayedPackets);
+        }
+
+        [Fact]
+        public void UpdateCheckReadsTheService()
+        {
+            int port = Lab.FreePort();
+            var service = new VersionCheckService("2.1.0", new[] { "新功能", "" });
+            service.Start(port);
+            var oldUrl = GlobalVariable.VersionCheckUrl;
+            GlobalVariable.VersionCheckUrl = $"http://127.0.0.1:{port}/api/version/check";
+            try
+            {
+                var updates = new UpdateService();
+                var newer = updates.CheckUpdateAsync("2.0.9").Result;
+                Assert.True(newer.Success && newer.HasUpdate);
+                Assert.Equal(("2.1.0", $"http://127.0.0.1:{port}/download/EZLink.zip"), (newer.LatestVersion, newer.DownloadUrl));
+                Assert.Equal(new[] { "新功能" }, newer.Changes);
+
+                var current = updates.CheckUpdateAsync("2.1.0").Result;
+                Assert.True(current.Success && !current.HasUpdate);
+                Assert.False(updates.CheckUpdateAsync("not-a-version").Result.Success);
+
+                GlobalVariable.CurrentVersion = AppVersionType.Enterprise;
+                Assert.EndsWith("/download/EZLink-Enterprise.zip", updates.CheckUpdateAsync("1.0").Result.DownloadUrl);
+                service.Stop();
+                Assert.False(updates.CheckUpdateAsync("1.0").Result.Success);
+            }
+            finally
+            {
+                GlobalVariable.CurrentVersion = AppVersionType.Standard;
+                GlobalVariable.VersionCheckUrl = oldUrl;
+                service.Stop();
+            }
+        }
+    }
+}
