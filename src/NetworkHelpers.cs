@@ -530,7 +530,7 @@ namespace EZLink.Services
             Client = new System.Net.Sockets.UdpClient();
             // Connecting fixes the destination for Send and limits received datagrams to those
             // from DstEp.
-            Client.Client.Connect(DstEp);
+            Client.Connect(DstEp);
             LastActive = DateTime.Now;
             // Reading starts as soon as the session exists and runs until it is cancelled or a
             // receive fails.

@@ -1,0 +1,132 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
+using EZLink.Services;
+using Xunit;
+using static Tests.Packets;
+
+namespace Tests
+{
+    /// <summary>A managed client in a network with a hand-made controller whose packets come by relay as IPIP.</summary>
+    public sealed class ProxyLab : IDisposable
+    {
+        public readonly Lab Lab = new Lab();
+        public readonly NetworkService Dev;
+        public readonly FakeMember Ctl;
+
+        public ProxyLab()
+        {
+            Dev = Lab.Client("dev");
+            Lab.Connected(Dev);
+            Ctl = new FakeMember(Lab.Port, "fake-C");
+            Ctl.Send("CREATE_NET:lab:k");
+            var id = Ctl.Text("NET_CREATED:");
+            Dev.JoinNetwork(id, "k");
+            Lab.WaitUntil(() => Dev.IsConnected && Dev.ActiveNetworkId == id && Dev.Terminals.Count == 2, "managed client in the network");
+        }
+
+        public void Send(byte[] inner) => Ctl.Send(PacketHelper.EncapsulateIpip(inner, Ctl.Vip, Dev.VirtualIp));
+
+        public void Dispose() { Ctl.Dispose(); Lab.Dispose(); }
+    }
+
+    public class ProxyTests : IClassFixture<ProxyLab>
+    {
+        private readonly ProxyLab _lab;
+        private string Ctl => _lab.Ctl.Vip;
+
+        public ProxyTests(ProxyLab lab) => _lab = lab;
+
+        private byte[] FromLan(Func<byte[], bool> match, string what)
+        {
+            var p = _lab.Ctl.Packet(q => Source(q) == "127.0.0.1" && match(q), what);
+            Assert.Equal(Ctl, Dest(p));
+            Assert.True(IpChecksumOk(p), "IP checksum of " + what);
+            return p;
+        }
+
+        [Fact]
+        public void TcpUdpAndPingToTheLanGetAnswers()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            var lanHost = Task.Run(() =>
+            {
+                using var c = listener.AcceptTcpClient();
+                var got = new byte[4];
+                c.GetStream().ReadExactly(got);
+                c.GetStream().Write("pong"u8);
+                return Encoding.UTF8.GetString(got);
+            });
+            _lab.Send(Tcp(Ctl, 40000, "127.0.0.1", port, 1000, 0, 0x02));
+            var synAck = FromLan(p => IsTcp(p, port, 40000) && Flags(p) == 0x12, "SYN-ACK");
+            Assert.Equal(1001u, Ack(synAck));
+            Assert.True(TcpChecksumOk(synAck));
+            uint seq = Seq(synAck) + 1;
+            _lab.Send(Tcp(Ctl, 40000, "127.0.0.1", port, 1001, seq, 0x18, "ping"));
+            FromLan(p => IsTcp(p, port, 40000) && Flags(p) == 0x10 && Ack(p) == 1005, "ACK of ping");
+            Assert.Equal("ping", lanHost.Result);
+            var data = FromLan(p => IsTcp(p, port, 40000) && Text(p, 20) == "pong", "pong");
+            Assert.True(TcpChecksumOk(data));
+            Assert.Equal(seq, Seq(data));
+            var fin = FromLan(p => IsTcp(p, port, 40000) && Flags(p) == 0x11, "FIN");
+            Assert.Equal(seq + 4, Seq(fin));
+            listener.Stop();
+
+            using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            udp.Client.ReceiveTimeout = 10000;
+            int udpPort = ((IPEndPoint)udp.Client.LocalEndPoint!).Port;
+            _lab.Send(Udp(Ctl, 40001, "127.0.0.1", udpPort, "hello"));
+            var from = new IPEndPoint(IPAddress.Any, 0);
+            Assert.Equal("hello", Encoding.UTF8.GetString(udp.Receive(ref from)));
+            udp.Send("world"u8.ToArray(), 5, from);
+            var answer = FromLan(p => p[9] == 17 && Port(p, 0) == udpPort && Port(p, 2) == 40001, "UDP answer");
+            Assert.Equal("world", Text(answer, 8));
+
+            _lab.Send(EchoRequest(Ctl, "127.0.0.1", 0x4242, "abc"u8.ToArray()));
+            var echo = FromLan(p => p[9] == 1 && p[20] == 0 && Port(p, 4) == 0x4242, "echo reply");
+            Assert.Equal("abc", Text(echo, 8));
+            Assert.Equal(0, PacketHelper.CalculateChecksum(echo, 20, echo.Length - 20));
+        }
+
+        [Fact]
+        public void TcpSessionReordersResendsOnDuplicateAcksAndResetsFailedConnects()
+        {
+            int closed = Lab.FreePort();
+            _lab.Send(Tcp(Ctl, 40010, "127.0.0.1", closed, 500, 0, 0x02));
+            var rst = FromLan(p => IsTcp(p, closed, 40010) && Flags(p) == 0x04, "RST");
+            Assert.Equal(501u, Ack(rst));
+
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            var lanHost = Task.Run(() =>
+            {
+                var c = listener.AcceptTcpClient();
+                var got = new byte[8];
+                c.GetStream().ReadExactly(got);
+                c.GetStream().Write("pong"u8);
+                return Encoding.UTF8.GetString(got);
+            });
+            _lab.Send(Tcp(Ctl, 40011, "127.0.0.1", port, 2000, 0, 0x02));
+            uint seq = Seq(FromLan(p => IsTcp(p, port, 40011) && Flags(p) == 0x12, "SYN-ACK")) + 1;
+
+            _lab.Send(Tcp(Ctl, 40011, "127.0.0.1", port, 2005, seq, 0x18, "BBBB"));
+            FromLan(p => IsTcp(p, port, 40011) && Flags(p) == 0x10 && Ack(p) == 2001, "ACK that points at the gap");
+            _lab.Send(Tcp(Ctl, 40011, "127.0.0.1", port, 2001, seq, 0x18, "AAAA"));
+            Assert.Equal("AAAABBBB", lanHost.Result);
+            FromLan(p => IsTcp(p, port, 40011) && Flags(p) == 0x10 && Ack(p) == 2009, "ACK of both");
+
+            FromLan(p => IsTcp(p, port, 40011) && Text(p, 20) == "pong", "pong");
+            for (int i = 0; i < 6; i++) _lab.Send(Tcp(Ctl, 40011, "127.0.0.1", port, 2009, seq, 0x10));
+            var resent = _lab.Ctl.Take(p => p[0] == 0x45 && IsTcp(p, port, 40011) && Text(p, 20) == "pong", 2000);
+            Assert.NotNull(resent);
+            Assert.Equal(seq, Seq(resent!));
+            _lab.Send(Tcp(Ctl, 40011, "127.0.0.1", port, 2009, seq + 4, 0x04));
+            listener.Stop();
+        }
+    }
+}
