@@ -106,6 +106,33 @@ namespace Tests
             Assert.Equal(relayed, lab.Server.RelayedPackets);
         }
 
+        private static string Route(string dest)
+        {
+            var ip = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("ip", "-4 route show " + dest) { RedirectStandardOutput = true })!;
+            var shown = ip.StandardOutput.ReadToEnd().Trim();
+            ip.WaitForExit();
+            return shown;
+        }
+
+        [Fact]
+        public void ToggleRouteAddsRouteSendsSubnetAndRemovesIt()
+        {
+            using var lab = new Lab();
+            var ctl = lab.Client("ctl", controller: true, subnet: "192.168.77.0/24");
+            var dev = lab.Client("dev");
+            lab.Network(ctl, dev);
+            Lab.WaitUntil(() => ctl.Peers.TryGetValue(dev.VirtualIp, out var p) && p.RouteSubnet == "192.168.77.0/24", "route subnet on the peer");
+
+            ctl.ToggleRoute(dev.VirtualIp).Wait();
+            Assert.Equal(dev.VirtualIp, ctl.ActiveRouteGateway);
+            Assert.StartsWith($"192.168.77.0/24 via {dev.VirtualIp}", Route("192.168.77.0/24"));
+            Lab.WaitUntil(() => dev.TargetLanIp == "192.168.77.0/24", "SET_SUBNET shown on the managed client");
+
+            ctl.ToggleRoute(dev.VirtualIp).Wait();
+            Assert.Null(ctl.ActiveRouteGateway);
+            Lab.WaitUntil(() => Route("192.168.77.0/24") == "", "route deleted");
+        }
+
         [Fact]
         public void UpdateCheckReadsTheService()
         {
