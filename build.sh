@@ -15,4 +15,4 @@ ip -n "$ns" link set lan0 up
 ip -n "$ns" link set lan1 up
 ip -n "$ns" route add default via 192.0.2.254
 ip netns exec "$ns" env PATH="$PWD/stubs/bin:$PATH" LD_LIBRARY_PATH="$PWD/stubs/native/out" \
-  dotnet test tests --no-build
+  dotnet test tests --no-build "$@"

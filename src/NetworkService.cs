@@ -882,6 +882,13 @@ namespace EZLink.Services
                     }
                 }
 
+                if (IsController && !string.IsNullOrEmpty(ControllerTargetSubnet))
+                {
+                    bool subnetChanged = peer.RouteSubnet != ControllerTargetSubnet;
+                    peer.RouteSubnet = ControllerTargetSubnet;
+                    if (subnetChanged) infoChanged = true;
+                }
+
                 bool wasVerified = peer.IsP2PVerified;
                 bool endpointChanged = (peer.PublicEndpoint == null || !peer.PublicEndpoint.Equals(pubEp));
 
@@ -931,13 +938,6 @@ namespace EZLink.Services
                     {
                         peer.DiscoveryTime = DateTime.Now;
                     }
-                }
-
-                if (IsController && !string.IsNullOrEmpty(ControllerTargetSubnet))
-                {
-                    bool subnetChanged = peer.RouteSubnet != ControllerTargetSubnet;
-                    peer.RouteSubnet = ControllerTargetSubnet;
-                    if (subnetChanged) infoChanged = true;
                 }
 
                 if (endpointChanged || infoChanged) SafeInvokeStateChanged();

@@ -27,7 +27,7 @@ namespace Tests
                 Assert.Equal(new[] { "10.8.0.7" }, Addresses("EZLinkCtrlAdapt"));
 
                 vpn.WritePacket(Packets.EchoRequest("10.8.0.9", "10.8.0.7", 0x1234, new byte[] { 1, 2, 3 }));
-                Assert.True(replies.TryTake(out var reply, 5000));
+                Assert.True(replies.TryTake(out var reply, 5000), string.Join(" ", NetworkInterface.GetAllNetworkInterfaces().Select(n => n.Name + "=" + string.Join(",", Addresses(n.Name)))));
                 Assert.Equal(new byte[] { 10, 8, 0, 7, 10, 8, 0, 9 }, reply[12..20]);
                 Assert.Equal(new byte[] { 0x12, 0x34 }, reply[24..26]);
 

@@ -19,11 +19,11 @@ namespace Tests
         private readonly List<byte[]> _frames = new List<byte[]>();
         public string Vip;
 
-        public FakeMember(int port, string sn)
+        public FakeMember(int port, string sn, string network = "")
         {
             _tcp.Connect("127.0.0.1", port);
             _stream = _tcp.GetStream();
-            _stream.Write(Encoding.UTF8.GetBytes($"HELLO:{sn}:\n"));
+            _stream.Write(Encoding.UTF8.GetBytes($"HELLO:{sn}:{network}\n"));
             var line = new List<byte>();
             for (int b; (b = _stream.ReadByte()) != '\n';) line.Add((byte)b);
             Vip = Encoding.UTF8.GetString(line.ToArray()).Substring(3);

@@ -24,7 +24,13 @@ namespace Tests
         private readonly List<NetworkService> _clients = new List<NetworkService>();
         public readonly ConcurrentDictionary<NetworkService, ConcurrentQueue<string>> Events = new();
 
-        public Lab() => Server.Start(Port);
+        private static Lab? _current;
+
+        public Lab()
+        {
+            _current = this;
+            Server.Start(Port);
+        }
 
         public NetworkService Client(string sn, bool controller = false, string network = "", string subnet = "")
         {
@@ -62,12 +68,31 @@ namespace Tests
             return id;
         }
 
+        /// <summary>
+        /// A hand-made member creates a network and the client joins it; returns when the client
+        /// is connected there with both in Terminals.
+        /// </summary>
+        public FakeMember FakeNetwork(NetworkService client, string sn)
+        {
+            Connected(client);
+            var fake = new FakeMember(Port, sn);
+            fake.Send("CREATE_NET:lab:k");
+            var id = fake.Text("NET_CREATED:");
+            client.JoinNetwork(id, "k");
+            WaitUntil(() => client.IsConnected && client.ActiveNetworkId == id && client.Terminals.Count == 2, "client in the fake's network");
+            return fake;
+        }
+
         public static void WaitUntil(Func<bool> condition, string what, int seconds = 20)
         {
             var end = DateTime.Now.AddSeconds(seconds);
             while (!condition())
             {
-                if (DateTime.Now > end) Assert.Fail("timed out waiting for " + what);
+                if (DateTime.Now > end)
+                {
+                    var logs = _current?._clients.Select(c => c.DeviceSN + ":\n" + string.Join("\n", c.RecentLogs.Select(l => $"{l.Time} [{l.Type}] {l.Message}")));
+                    Assert.Fail("timed out waiting for " + what + "\n" + string.Join("\n", logs ?? new string[0]));
+                }
                 Thread.Sleep(50);
             }
         }
@@ -89,6 +114,11 @@ namespace Tests
 
         public void Dispose()
         {
+            // A client stopped while it reconnects or brings its adapter up keeps the adapter, so
+            // each is let settle first.
+            var end = DateTime.Now.AddSeconds(10);
+            while (_clients.Any(c => c.IsRunning && !c.IsConnected) && DateTime.Now < end) Thread.Sleep(50);
+            Thread.Sleep(1500);
             foreach (var client in _clients) client.Stop();
             Server.Stop();
         }

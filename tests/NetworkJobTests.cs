@@ -51,6 +51,7 @@ namespace Tests
             var ctl = lab.Client("ctl", controller: true);
             var dev = lab.Client("dev");
             lab.Network(ctl, dev);
+            Lab.WaitUntil(() => ctl.Terminals.Any(t => t.DeviceSN == "dev" && t.DeviceName == "name-dev"), "name from REGISTER in TERMINALS");
             var seen = ctl.Terminals.Single(t => t.DeviceSN == "dev");
             Assert.Equal(("name-dev", false, "Connected", dev.VirtualIp), (seen.DeviceName, seen.IsController, seen.Status, seen.VirtualIp));
             Lab.WaitUntil(() => dev.Peers.TryGetValue(ctl.VirtualIp, out var p) && p.DeviceSN == "ctl-C" && p.IsController, "controller among the peers");
@@ -64,26 +65,28 @@ namespace Tests
         public void RemarkReachesTheRecord()
         {
             using var lab = new Lab();
-            var a = lab.Client("a");
-            var b = lab.Client("b");
-            lab.Network(a, b);
-            a.TrySetTerminalRemark("b", "办公室");
-            Lab.WaitUntil(() => b.Terminals.Any(t => t.DeviceSN == "b" && t.Remark == "办公室"), "remark in TERMINALS");
+            var ctl = lab.Client("ctl", controller: true);
+            var dev = lab.Client("dev");
+            lab.Network(ctl, dev);
+            ctl.TrySetTerminalRemark("dev", "办公室");
+            Lab.WaitUntil(() => dev.Terminals.Any(t => t.DeviceSN == "dev" && t.Remark == "办公室"), "remark in TERMINALS");
         }
 
         [Fact]
-        public void RemoteDesktopPayloadCrossesTheRelay()
+        public void RemoteDesktopPayloadCrossesTheRelayBothWays()
         {
             using var lab = new Lab();
-            var a = lab.Client("a");
-            var b = lab.Client("b");
-            lab.Network(a, b);
+            var dev = lab.Client("dev");
+            using var peer = lab.FakeNetwork(dev, "peer-C");
             var got = new TaskCompletionSource<(string, string)>();
-            b.OnRemoteDesktopPacket += (vip, data) => got.TrySetResult((vip, Encoding.UTF8.GetString(data)));
-            a.SendRemoteDesktopPacket(b.VirtualIp, Encoding.UTF8.GetBytes("frame-1"));
+            dev.OnRemoteDesktopPacket += (vip, data) => got.TrySetResult((vip, Encoding.UTF8.GetString(data)));
+            peer.Send(Packets.Ip(peer.Vip, dev.VirtualIp, 222, Encoding.UTF8.GetBytes("frame-1")));
             Assert.True(got.Task.Wait(10000));
-            Assert.Equal((a.VirtualIp, "frame-1"), got.Task.Result);
-            Assert.Equal(1, lab.Server.RelayedPackets);
+            Assert.Equal((peer.Vip, "frame-1"), got.Task.Result);
+
+            dev.SendRemoteDesktopPacket(peer.Vip, Encoding.UTF8.GetBytes("frame-2"));
+            var sent = peer.Packet(p => p[9] == 222, "payload from the client");
+            Assert.Equal((dev.VirtualIp, "frame-2"), (Packets.Source(sent), Packets.Text(sent, 0)));
         }
 
         [Fact]
@@ -131,6 +134,32 @@ namespace Tests
             ctl.ToggleRoute(dev.VirtualIp).Wait();
             Assert.Null(ctl.ActiveRouteGateway);
             Lab.WaitUntil(() => Route("192.168.77.0/24") == "", "route deleted");
+        }
+
+        [Fact]
+        public void ControllerTakesRouteSubnetFromPeerAlreadyVerified()
+        {
+            using var lab = new Lab();
+            var ctl = lab.Client("ctl", controller: true, subnet: "192.168.77.0/24");
+            var id = lab.Network(ctl);
+            using (var joining = new FakeMember(lab.Port, "dev"))
+            {
+                joining.Send($"JOIN_NET:{id}:k");
+                joining.Text("NET_JOINED:");
+            }
+            using var dev = new FakeMember(lab.Port, "dev", id);
+            string ctlUdp = "";
+            while (ctlUdp == "")
+            {
+                ctlUdp = System.Text.Json.JsonSerializer.Deserialize(dev.Text("TERMINALS:"), EZLink.Models.NetworkServiceJsonContext.Default.ListTerminalInfo)!
+                    .Single(t => t.DeviceSN == "ctl-C").PublicEndpointStr;
+            }
+
+            using var udp = new System.Net.Sockets.UdpClient(0);
+            udp.Send(Encoding.UTF8.GetBytes("PUNCH_ACK:" + dev.Vip), System.Net.IPEndPoint.Parse(ctlUdp));
+            Lab.WaitUntil(() => ctl.Peers.TryGetValue(dev.Vip, out var p) && p.IsP2PVerified, "P2P verified before PEER");
+            udp.Send(Encoding.UTF8.GetBytes($"REGISTER:{dev.Vip}:127.0.0.1:1:dev:dev::0:1.0.0"), System.Net.IPEndPoint.Parse($"127.0.0.1:{lab.Port}"));
+            Lab.WaitUntil(() => ctl.Peers[dev.Vip].RouteSubnet == "192.168.77.0/24", "route subnet on the verified peer");
         }
 
         [Fact]

@@ -19,12 +19,7 @@ namespace Tests
         public ProxyLab()
         {
             Dev = Lab.Client("dev");
-            Lab.Connected(Dev);
-            Ctl = new FakeMember(Lab.Port, "fake-C");
-            Ctl.Send("CREATE_NET:lab:k");
-            var id = Ctl.Text("NET_CREATED:");
-            Dev.JoinNetwork(id, "k");
-            Lab.WaitUntil(() => Dev.IsConnected && Dev.ActiveNetworkId == id && Dev.Terminals.Count == 2, "managed client in the network");
+            Ctl = Lab.FakeNetwork(Dev, "fake-C");
         }
 
         public void Send(byte[] inner) => Ctl.Send(PacketHelper.EncapsulateIpip(inner, Ctl.Vip, Dev.VirtualIp));
