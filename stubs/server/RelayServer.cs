@@ -14,6 +14,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
+using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
 using EZLink.Models;
@@ -60,6 +61,12 @@ namespace StandIn
         private TcpListener _listener;
         private UdpClient _udp;
 
+        /// <summary>
+        /// Sends every network its TERMINALS again every 30 s, the sign of life that keeps quiet
+        /// members among a client's peers.
+        /// </summary>
+        private Timer _refresh;
+
         /// <summary>IPv4 frames relayed so far.</summary>
         public int RelayedPackets;
 
@@ -70,10 +77,12 @@ namespace StandIn
             _udp = new UdpClient(new IPEndPoint(IPAddress.Any, port));
             _ = Task.Run(AcceptLoop);
             _ = Task.Run(UdpLoop);
+            _refresh = new Timer(_ => { lock (_gate) foreach (var net in _networks.Values) SendTerminals(net); }, null, 30000, 30000);
         }
 
         public void Stop()
         {
+            _refresh.Dispose();
             _listener.Stop();
             _udp.Close();
             lock (_gate)
@@ -308,9 +317,8 @@ namespace StandIn
         }
 
         /// <summary>
-        /// Records where the member's UDP socket is seen from and tells the other members through
-        /// PEER; a new or changed endpoint also brings the member the others' PEER and everyone
-        /// fresh TERMINALS.
+        /// Records where the member's UDP socket is seen from. A new or changed endpoint goes to
+        /// the other members as PEER, brings the member theirs, and everyone fresh TERMINALS.
         /// </summary>
         private void RegisterEndpoint(string sn, IPEndPoint remote, string local)
         {
@@ -320,14 +328,13 @@ namespace StandIn
             member.Info.PublicEndpointStr = remote.ToString();
             member.Info.LocalEndpointStr = local;
             member.Info.LastSeen = DateTime.UtcNow;
-            if (s.Net == _lobby) return;
+            if (s.Net == _lobby || !changed) return;
             foreach (var other in Connected(s.Net).Where(o => o != s))
             {
                 other.Send(Peer(member));
                 var otherMember = s.Net.Members[other.Sn];
-                if (changed && otherMember.Udp != null) s.Send(Peer(otherMember));
+                if (otherMember.Udp != null) s.Send(Peer(otherMember));
             }
-            if (!changed) return;
             Log($"UDP {sn} ({member.Info.VirtualIp}) public {remote} local {local}");
             SendTerminals(s.Net);
         }
