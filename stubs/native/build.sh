@@ -7,3 +7,5 @@ mkdir -p out
 gcc -shared -fPIC -O2 -Wall -o out/libwintun.dll.so wintun.c
 gcc -shared -fPIC -O2 -Wall -o out/libkernel32.so kernel32.c
 ln -sf libkernel32.so out/libkernel32.dll.so
+gcc -shared -fPIC -O2 -Wall -o out/libuser32.dll.so user32.c
+gcc -shared -fPIC -O2 -Wall -o out/libole32.dll.so ole32.c
