@@ -27,7 +27,7 @@ namespace Tests
                 Assert.Equal(new[] { "10.8.0.7" }, Addresses("EZLinkCtrlAdapt"));
 
                 vpn.WritePacket(Packets.EchoRequest("10.8.0.9", "10.8.0.7", 0x1234, new byte[] { 1, 2, 3 }));
-                Assert.True(replies.TryTake(out var reply, 5000), string.Join(" ", NetworkInterface.GetAllNetworkInterfaces().Select(n => n.Name + "=" + string.Join(",", Addresses(n.Name)))));
+                Assert.True(replies.TryTake(out var reply, 5000));
                 Assert.Equal(new byte[] { 10, 8, 0, 7, 10, 8, 0, 9 }, reply[12..20]);
                 Assert.Equal(new byte[] { 0x12, 0x34 }, reply[24..26]);
 
@@ -40,6 +40,18 @@ namespace Tests
             }
             Assert.Empty(Addresses("EZLinkCtrlAdapt"));
             Assert.DoesNotContain(NetworkInterface.GetAllNetworkInterfaces(), n => n.Name == "EZLinkCtrlAdapt");
+        }
+
+        [Fact]
+        public void RelayedPacketReachesTheAdapterAndTheAnswerGoesBack()
+        {
+            using var lab = new Lab();
+            var dev = lab.Client("dev");
+            using var peer = lab.FakeNetwork(dev, "peer-C");
+            Lab.WaitUntil(() => Addresses("EZLinkAdapter").Contains(dev.VirtualIp), "adapter with the VIP");
+            peer.Send(Packets.EchoRequest(peer.Vip, dev.VirtualIp, 0x77, new byte[] { 9, 9 }));
+            var reply = peer.Packet(p => p[9] == 1 && p[20] == 0 && Packets.Port(p, 4) == 0x77, "echo reply from the adapter's kernel");
+            Assert.Equal((dev.VirtualIp, peer.Vip), (Packets.Source(reply), Packets.Dest(reply)));
         }
     }
 }

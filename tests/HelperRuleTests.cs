@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using EZLink.Services;
 using Xunit;
 
@@ -103,6 +105,17 @@ namespace Tests
             for (int i = 0; i < 250; i++) service.AddLog("line " + i);
             Assert.Equal(200, service.RecentLogs.Count);
             Assert.Equal("line 50", service.RecentLogs.First().Message);
+        }
+
+        [Fact]
+        public void SubnetConflictGivesTheLocalAddressInsideTheSubnet()
+        {
+            var lan = NetworkInterface.GetAllNetworkInterfaces().First(n => n.OperationalStatus == OperationalStatus.Up
+                && n.NetworkInterfaceType != NetworkInterfaceType.Loopback
+                && n.GetIPProperties().GatewayAddresses.Any(g => g.Address.AddressFamily == AddressFamily.InterNetwork));
+            var address = lan.GetIPProperties().UnicastAddresses.First(a => a.Address.AddressFamily == AddressFamily.InterNetwork).Address;
+            var b = address.GetAddressBytes();
+            Assert.Equal(address.ToString(), new NetworkService().IsSubnetConflictWithLocal($"{b[0]}.{b[1]}.{b[2]}.0/24"));
         }
 
         [Theory]
