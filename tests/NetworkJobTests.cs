@@ -137,7 +137,7 @@ namespace Tests
         }
 
         [Fact]
-        public void ControllerTakesRouteSubnetFromPeerAlreadyVerified()
+        public void VerifiedPeerGetsRouteSubnetAndFallsBackToRelayWhenSilent()
         {
             using var lab = new Lab();
             var ctl = lab.Client("ctl", controller: true, subnet: "192.168.77.0/24");
@@ -160,6 +160,7 @@ namespace Tests
             Lab.WaitUntil(() => ctl.Peers.TryGetValue(dev.Vip, out var p) && p.IsP2PVerified, "P2P verified before PEER");
             udp.Send(Encoding.UTF8.GetBytes($"REGISTER:{dev.Vip}:127.0.0.1:1:dev:dev::0:1.0.0"), System.Net.IPEndPoint.Parse($"127.0.0.1:{lab.Port}"));
             Lab.WaitUntil(() => ctl.Peers[dev.Vip].RouteSubnet == "192.168.77.0/24", "route subnet on the verified peer");
+            Lab.WaitUntil(() => !ctl.Peers[dev.Vip].IsP2PVerified, "the P2P heartbeat dropping the silent peer back to relay");
         }
 
         [Fact]
