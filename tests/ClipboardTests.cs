@@ -57,6 +57,18 @@ namespace Tests
         }
 
         [Fact]
+        public void FileContentsMediumHoldsAnIStreamPointer()
+        {
+            var (dataObject, _) = Offer();
+            var contents = PasteTarget.Format("FileContents", Tymed.IStream, 0);
+            dataObject.GetData(ref contents, out var medium);
+            Marshal.QueryInterface(medium.unionmember, typeof(IStreamAot).GUID, out var stream);
+            Assert.Equal(medium.unionmember, stream);
+            Marshal.Release(stream);
+            Marshal.Release(medium.unionmember);
+        }
+
+        [Fact]
         public void FormatEnumeratorMovesAsDescribed()
         {
             var (_, data) = Offer();

@@ -90,9 +90,12 @@ namespace EZLink.Services.Clipboard.Native
                 {
                     medium.tymed = Tymed.IStream;
                     var stream = new VirtualStreamWrapperAot(_files[index], index, _onStreamRequest);
-                    // Creates the COM pointer for the new stream; with pUnkForRelease zero, the
-                    // receiver releases the medium itself.
-                    medium.unionmember = new StrategyBasedComWrappers().GetOrCreateComInterfaceForObject(stream, CreateComInterfaceFlags.None);
+                    // Hands over the new stream's IStream pointer (the wrapper's IUnknown is a
+                    // different pointer); with pUnkForRelease zero, the receiver releases the
+                    // medium itself.
+                    nint unknown = new StrategyBasedComWrappers().GetOrCreateComInterfaceForObject(stream, CreateComInterfaceFlags.None);
+                    Marshal.QueryInterface(unknown, typeof(IStreamAot).GUID, out medium.unionmember);
+                    Marshal.Release(unknown);
                     medium.pUnkForRelease = IntPtr.Zero;
                     return;
                 }
