@@ -168,11 +168,7 @@ namespace StandIn
             lock (_gate)
             {
                 var net = _lobby;
-                if (networkId != "")
-                {
-                    if (!_networks.TryGetValue(networkId, out net)) return "组网不存在";
-                    if (!net.Members.ContainsKey(sn)) return "不是该组网成员";
-                }
+                if (networkId != "" && NotMember(sn, networkId, out net) is string refused) return refused;
                 if (_sessions.TryGetValue(sn, out var old))
                 {
                     Drop(old);
@@ -257,6 +253,13 @@ namespace StandIn
             if (from == null || from.Info.VirtualIp != member.Info.VirtualIp) session.Send($"IP:{member.Info.VirtualIp}\n");
         }
 
+        /// <summary>Why the device may not use the network (there is none, or it is no member), or null.</summary>
+        private string? NotMember(string sn, string id, out Network net)
+        {
+            if (!_networks.TryGetValue(id, out net)) return "组网不存在";
+            return net.Members.ContainsKey(sn) ? null : "不是该组网成员";
+        }
+
         private IEnumerable<Session> Connected(Network net) => _sessions.Values.Where(s => s.Net == net);
 
         private void SendTerminals(Network net)
@@ -291,13 +294,14 @@ namespace StandIn
         private void Register(Session s, Member member, string[] parts)
         {
             if (parts.Length < 9) return;
-            string before = $"{member.Info.DeviceName}|{member.LanIp}|{member.TargetSubnet}|{member.Info.IsController}|{member.Version}";
+            string Record() => $"{member.Info.DeviceName}|{member.LanIp}|{member.TargetSubnet}|{member.Info.IsController}|{member.Version}";
+            string before = Record();
             member.Info.DeviceName = parts[4];
             member.LanIp = parts[2];
             member.TargetSubnet = parts[6];
             member.Info.IsController = parts[7] == "1";
             member.Version = string.Join(":", parts.Skip(8));
-            if (before == $"{member.Info.DeviceName}|{member.LanIp}|{member.TargetSubnet}|{member.Info.IsController}|{member.Version}") return;
+            if (before == Record()) return;
             Log($"REGISTER {s.Sn} ({member.Info.VirtualIp}) name={parts[4]} lan={parts[2]} subnet={parts[6]} controller={parts[7]} version={member.Version}");
             SendTerminals(s.Net);
         }
@@ -367,8 +371,7 @@ namespace StandIn
 
         private void Switch(Session s, string id)
         {
-            if (!_networks.TryGetValue(id, out var net)) s.Send("NET_ERROR:组网不存在");
-            else if (!net.Members.ContainsKey(s.Sn)) s.Send("NET_ERROR:不是该组网成员");
+            if (NotMember(s.Sn, id, out _) is string refused) s.Send("NET_ERROR:" + refused);
             else s.Send($"NET_SWITCHED:{id}");
         }
 
@@ -378,8 +381,7 @@ namespace StandIn
         /// </summary>
         private void LeaveNetwork(Session s, string id)
         {
-            if (!_networks.TryGetValue(id, out var net)) { s.Send("NET_ERROR:组网不存在"); return; }
-            if (!net.Members.ContainsKey(s.Sn)) { s.Send("NET_ERROR:不是该组网成员"); return; }
+            if (NotMember(s.Sn, id, out var net) is string refused) { s.Send("NET_ERROR:" + refused); return; }
             if (s.Net == net) Move(s, _lobby);
             net.Members.Remove(s.Sn);
             if (net.OwnerSn == s.Sn)
