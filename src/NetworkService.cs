@@ -680,7 +680,7 @@ namespace EZLink.Services
                                     client.Client.SendTo(ackData, 0, ackData.Length, SocketFlags.None, remote);
 
                                     byte[] selfPunch = Encoding.UTF8.GetBytes("PUNCH:" + VirtualIp);
-                                    client.Client.SendTo(selfPunch, 0, selfPunch.Length, SocketFlags.None, remote);
+                                    if (!peer.IsP2PVerified) client.Client.SendTo(selfPunch, 0, selfPunch.Length, SocketFlags.None, remote);
                                 }
                                 else if (msg.StartsWith("PUNCH_ACK:"))
                                 {
@@ -1810,7 +1810,8 @@ namespace EZLink.Services
                                 if (pktData.Length >= 20)
                                 {
                                     string pktSrcIp = $"{pktData[12]}.{pktData[13]}.{pktData[14]}.{pktData[15]}";
-                                    if (Peers.TryGetValue(pktSrcIp, out var pktPeer))
+                                    // Only a peer not P2P-verified: the P2P heartbeat judges the direct path.
+                                    if (Peers.TryGetValue(pktSrcIp, out var pktPeer) && !pktPeer.IsP2PVerified)
                                     {
                                         pktPeer.LocalLastSeen = DateTime.Now;
                                     }

@@ -158,9 +158,19 @@ namespace Tests
             using var udp = new System.Net.Sockets.UdpClient(0);
             udp.Send(Encoding.UTF8.GetBytes("PUNCH_ACK:" + dev.Vip), System.Net.IPEndPoint.Parse(ctlUdp));
             Lab.WaitUntil(() => ctl.Peers.TryGetValue(dev.Vip, out var p) && p.IsP2PVerified, "P2P verified before PEER");
+            // A verified client answers a PUNCH with PUNCH_ACK alone, so two verified peers don't punch each other forever.
+            udp.Send(Encoding.UTF8.GetBytes("PUNCH:" + dev.Vip), System.Net.IPEndPoint.Parse(ctlUdp));
+            udp.Client.ReceiveTimeout = 1000;
+            var answers = new System.Collections.Generic.List<string>();
+            try { for (var from = new System.Net.IPEndPoint(0, 0); ;) answers.Add(Encoding.UTF8.GetString(udp.Receive(ref from))); }
+            catch (System.Net.Sockets.SocketException) { }
+            Assert.Contains("PUNCH_ACK:" + ctl.VirtualIp, answers);
+            Assert.DoesNotContain(answers, a => a.StartsWith("PUNCH:"));
             udp.Send(Encoding.UTF8.GetBytes($"REGISTER:{dev.Vip}:127.0.0.1:1:dev:dev::0:1.0.0"), System.Net.IPEndPoint.Parse($"127.0.0.1:{lab.Port}"));
             Lab.WaitUntil(() => ctl.Peers[dev.Vip].RouteSubnet == "192.168.77.0/24", "route subnet on the verified peer");
-            Lab.WaitUntil(() => !ctl.Peers[dev.Vip].IsP2PVerified, "the P2P heartbeat dropping the silent peer back to relay");
+            // The direct path is silent while the peer goes on sending by relay.
+            Lab.WaitUntil(() => { dev.Send(Packets.Ip(dev.Vip, ctl.VirtualIp, 222, new byte[] { 1 })); Thread.Sleep(200); return !ctl.Peers[dev.Vip].IsP2PVerified; },
+                "the P2P heartbeat dropping the silent peer back to relay");
         }
 
         [Fact]
