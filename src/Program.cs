@@ -75,7 +75,7 @@ namespace EZLink
         private static (string Name, string Args, int Count, Action<string[]> Run)[] Commands(NetworkService net) => new (string, string, int, Action<string[]>)[]
         {
             ("status", "", 0, _ => PrintStatus(net)),
-            ("create", "<name> <key>", 2, a => net.CreateNetwork(a[0], a[1])),
+            ("create", "<name> [key]", 1, a => { var nameKey = a[0].Split(' ', 2, StringSplitOptions.RemoveEmptyEntries); net.CreateNetwork(nameKey[0], nameKey.Length > 1 ? nameKey[1] : ""); }),
             ("join", "<id> <key>", 2, a => net.JoinNetwork(a[0], a[1])),
             ("join-open", "<id>", 1, a => net.JoinNetworkOpen(a[0])),
             ("leave", "<id>", 1, a => net.LeaveNetwork(a[0])),

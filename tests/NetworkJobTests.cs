@@ -19,6 +19,12 @@ namespace Tests
             var owner = lab.Client("ctl", controller: true);
             var dev = lab.Client("dev");
             Lab.Connected(owner); Lab.Connected(dev);
+            owner.CreateNetwork("open", "");
+            var open = lab.Event(owner, "CREATED");
+            dev.JoinNetworkOpen(open);
+            Assert.Equal(open, lab.Event(dev, "JOINED"));
+            Lab.WaitUntil(() => dev.IsConnected && dev.Terminals.Count == 2, "reconnect into the open network");
+
             owner.CreateNetwork("home", "secret");
             var id = lab.Event(owner, "CREATED");
 
@@ -31,7 +37,7 @@ namespace Tests
             Lab.WaitUntil(() => dev.IsConnected && dev.Terminals.Count == 2, "reconnect into the network");
 
             dev.ListNetworks();
-            Assert.Equal(id + ",home,2", lab.Event(dev, "LIST"));
+            Assert.Contains(id + ",home,2", lab.Event(dev, "LIST").Split(';'));
             dev.SwitchNetwork("000000");
             Assert.Equal("组网不存在", lab.Event(dev, "ERROR"));
             dev.SwitchNetwork(id);
