@@ -25,6 +25,7 @@ namespace Tests
             try
             {
                 Assert.Equal(new[] { "10.8.0.7" }, Addresses("EZLinkCtrlAdapt"));
+                Assert.Equal("1420", System.IO.File.ReadAllText("/sys/class/net/EZLinkCtrlAdapt/mtu").Trim());
 
                 vpn.WritePacket(Packets.EchoRequest("10.8.0.9", "10.8.0.7", 0x1234, new byte[] { 1, 2, 3 }));
                 Assert.True(replies.TryTake(out var reply, 5000));
