@@ -687,6 +687,8 @@ namespace EZLink.Services
                                     var parts = msg.Split(':');
                                     string peerVip = parts[1];
                                     var peer = GetOrAddPeer(peerVip);
+                                    // Only an answer from where the server places the peer (its public or LAN address) counts.
+                                    if (!remote.Address.Equals(peer.PublicEndpoint?.Address) && !remote.Address.Equals(peer.LanEndpoint?.Address)) continue;
                                     peer.LocalLastSeen = DateTime.Now;
                                     if (!peer.IsP2PVerified || !remote.Equals(peer.P2PVerifiedEndpoint))
                                     {
@@ -743,7 +745,8 @@ namespace EZLink.Services
                                 continue;
                             }
 
-                            if (received >= 20)
+                            // Packets are taken only from the endpoint of a P2P-verified peer.
+                            if (received >= 20 && Peers.Any(kv => kv.Value.IsP2PVerified && remote.Equals(kv.Value.P2PVerifiedEndpoint)))
                             {
                                 string pktSrcIp = $"{recvBuffer[12]}.{recvBuffer[13]}.{recvBuffer[14]}.{recvBuffer[15]}";
                                 if (Peers.TryGetValue(pktSrcIp, out var pktPeer))

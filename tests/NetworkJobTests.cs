@@ -146,7 +146,7 @@ namespace Tests
         public void VerifiedPeerGetsRouteSubnetAndFallsBackToRelayWhenSilent()
         {
             using var lab = new Lab();
-            var ctl = lab.Client("ctl", controller: true, subnet: "192.168.77.0/24");
+            var ctl = lab.Client("ctl", controller: true);
             var id = lab.Network(ctl);
             using (var joining = new FakeMember(lab.Port, "dev"))
             {
@@ -162,17 +162,32 @@ namespace Tests
             }
 
             using var udp = new System.Net.Sockets.UdpClient(0);
+            void Register(int lanPort) => udp.Send(Encoding.UTF8.GetBytes($"REGISTER:{dev.Vip}:127.0.0.1:{lanPort}:dev:dev::0:1.0.0"), System.Net.IPEndPoint.Parse($"127.0.0.1:{lab.Port}"));
+            System.Collections.Generic.List<string> Answers()
+            {
+                udp.Client.ReceiveTimeout = 1000;
+                var answers = new System.Collections.Generic.List<string>();
+                try { for (var from = new System.Net.IPEndPoint(0, 0); ;) answers.Add(Encoding.UTF8.GetString(udp.Receive(ref from))); }
+                catch (System.Net.Sockets.SocketException) { }
+                return answers;
+            }
+            Register(0);
+            Lab.WaitUntil(() => ctl.Peers.TryGetValue(dev.Vip, out var p) && p.PublicEndpoint != null, "the peer's endpoint from PEER");
             udp.Send(Encoding.UTF8.GetBytes("PUNCH_ACK:" + dev.Vip), System.Net.IPEndPoint.Parse(ctlUdp));
-            Lab.WaitUntil(() => ctl.Peers.TryGetValue(dev.Vip, out var p) && p.IsP2PVerified, "P2P verified before PEER");
+            Lab.WaitUntil(() => ctl.Peers[dev.Vip].IsP2PVerified, "P2P verified");
+            Answers();
+            // An acknowledgement from an address the server doesn't give for the peer moves nothing.
+            using (var outsider = new System.Net.Sockets.UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Parse("127.0.0.2"), 0)))
+                outsider.Send(Encoding.UTF8.GetBytes("PUNCH_ACK:" + dev.Vip), System.Net.IPEndPoint.Parse(ctlUdp));
             // A verified client answers a PUNCH with PUNCH_ACK alone, so two verified peers don't punch each other forever.
             udp.Send(Encoding.UTF8.GetBytes("PUNCH:" + dev.Vip), System.Net.IPEndPoint.Parse(ctlUdp));
-            udp.Client.ReceiveTimeout = 1000;
-            var answers = new System.Collections.Generic.List<string>();
-            try { for (var from = new System.Net.IPEndPoint(0, 0); ;) answers.Add(Encoding.UTF8.GetString(udp.Receive(ref from))); }
-            catch (System.Net.Sockets.SocketException) { }
+            var answers = Answers();
             Assert.Contains("PUNCH_ACK:" + ctl.VirtualIp, answers);
             Assert.DoesNotContain(answers, a => a.StartsWith("PUNCH:"));
-            udp.Send(Encoding.UTF8.GetBytes($"REGISTER:{dev.Vip}:127.0.0.1:1:dev:dev::0:1.0.0"), System.Net.IPEndPoint.Parse($"127.0.0.1:{lab.Port}"));
+            Assert.Equal(((System.Net.IPEndPoint)udp.Client.LocalEndPoint!).Port, ctl.Peers[dev.Vip].P2PVerifiedEndpoint.Port);
+            // A subnet set after verification still reaches the verified peer with its next PEER.
+            ctl.ControllerTargetSubnet = "192.168.77.0/24";
+            Register(1);
             Lab.WaitUntil(() => ctl.Peers[dev.Vip].RouteSubnet == "192.168.77.0/24", "route subnet on the verified peer");
             // The direct path is silent while the peer goes on sending by relay.
             Lab.WaitUntil(() => { dev.Send(Packets.Ip(dev.Vip, ctl.VirtualIp, 222, new byte[] { 1 })); Thread.Sleep(200); return !ctl.Peers[dev.Vip].IsP2PVerified; },

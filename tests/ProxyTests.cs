@@ -80,6 +80,12 @@ namespace Tests
             udp.Send("world"u8.ToArray(), 5, from);
             var answer = FromLan(p => p[9] == 17 && Port(p, 0) == udpPort && Port(p, 2) == 40001, "UDP answer");
             Assert.Equal("world", Text(answer, 8));
+            // A packet sent to the P2P port by one that is no verified peer goes nowhere.
+            string devUdp = "";
+            Lab.WaitUntil(() => (devUdp = _lab.Dev.Terminals.Find(t => t.VirtualIp == _lab.Dev.VirtualIp)?.PublicEndpointStr ?? "") != "", "the client's P2P endpoint");
+            using (var outsider = new UdpClient()) outsider.Send(Udp(Ctl, 40001, "127.0.0.1", udpPort, "outsider"), IPEndPoint.Parse(devUdp));
+            _lab.Send(Udp(Ctl, 40001, "127.0.0.1", udpPort, "relayed"));
+            Assert.Equal("relayed", Encoding.UTF8.GetString(udp.Receive(ref from)));
 
             _lab.Send(EchoRequest(Ctl, "127.0.0.1", 0x4242, "abc"u8.ToArray()));
             var echo = FromLan(p => p[9] == 1 && p[20] == 0 && Port(p, 4) == 0x4242, "echo reply");
