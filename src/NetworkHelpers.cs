@@ -166,6 +166,12 @@ namespace EZLink.Services
         private volatile bool _disposed = false;
 
         /// <summary>
+        /// The SYN-ACK's option bytes go out as given. Eight bytes keep the header a multiple of
+        /// four, so SendTcpPacket adds no padding.
+        /// </summary>
+        private static readonly byte[] SynOpts = { 0x02, 0x04, 0x05, 0xB4, 0x01, 0x03, 0x03, 0x07 };
+
+        /// <summary>
         /// Opens the real connection, then answers the peer's SYN with a SYN-ACK. HandlePacket must
         /// already have set RemoteSeq from that SYN, or the acknowledgement will be wrong.
         /// </summary>
@@ -184,10 +190,7 @@ namespace EZLink.Services
 
                 lock (StateLock)
                 {
-                    // The option bytes go out as given. Eight bytes keep the header a multiple of
-                    // four, so SendTcpPacket adds no padding.
-                    byte[] synOpts = new byte[] { 0x02, 0x04, 0x05, 0xB4, 0x01, 0x03, 0x03, 0x07 }; 
-                    SendTcpPacket(0x12, null, synOpts); 
+                    SendTcpPacket(0x12, null, SynOpts); 
                     // The SYN-ACK uses one sequence number, so data starts one past it.
                     LocalSeq++; 
                 }
@@ -239,7 +242,8 @@ namespace EZLink.Services
         /// <summary>
         /// Processes one segment from the peer: tcpOffset is where the TCP header starts and
         /// payloadLen the byte count after it. The ACK flag is handled first. SYN, FIN and RST then
-        /// each return early, and only after those is any payload handled.
+        /// each return early, a FIN after writing its own data, and only after those is any other
+        /// payload handled.
         /// </summary>
         public void HandlePacket(byte[] packet, int tcpOffset, int payloadLen)
         {
@@ -291,8 +295,12 @@ namespace EZLink.Services
                 lock (StateLock)
                 {
                     // The peer's SYN uses one sequence number, so the next expected byte is seq +
-                    // 1. Start is not awaited and carries on connecting in the background.
-                    RemoteSeq = seq + 1; Start(); 
+                    // 1. Start is not awaited and carries on connecting in the background. A
+                    // repeated SYN opens nothing new; once connected it gets the SYN-ACK again,
+                    // with the sequence number just before the first data byte.
+                    RemoteSeq = seq + 1;
+                    if (Client == null) Start();
+                    else if (Stream != null) SendTcpPacket(0x12, null, SynOpts, (SentBuffer.Count > 0 ? SentBuffer.First().Key : LocalSeq) - 1);
                 }
                 return;
             }
@@ -301,11 +309,18 @@ namespace EZLink.Services
             {
                 lock (StateLock)
                 {
-                    // The peer's FIN also uses one sequence number. This side acknowledges it and
-                    // sends its own FIN before closing.
-                    RemoteSeq++; SendTcpPacket(0x11, null); 
+                    // Data in the FIN's segment is written first. The FIN also uses one sequence
+                    // number; once all data before it has arrived, this side acknowledges it. A
+                    // FIN ahead of missing data gets an ACK of the current RemoteSeq, and the peer
+                    // sends it again with what is missing.
+                    if (payloadLen > 0 && seq == RemoteSeq) ProcessData(packet, tcpOffset + ((packet[tcpOffset + 12] >> 4) * 4), payloadLen);
+                    if (seq + (uint)payloadLen != RemoteSeq) { SendTcpPacket(0x10, null); return; }
+                    RemoteSeq++; SendTcpPacket(0x10, null); 
                 }
-                Dispose(); return;
+                // The peer has only stopped sending: the real server's side is shut for writing,
+                // and ReadLoop still carries its answer and ends with a FIN when it closes.
+                try { Client.Client.Shutdown(SocketShutdown.Send); } catch { Dispose(); }
+                return;
             }
             
             if ((flags & 0x04) != 0) { Dispose(); return; }

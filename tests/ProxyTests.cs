@@ -106,19 +106,23 @@ namespace Tests
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             var lanHost = Task.Run(() =>
             {
-                var c = listener.AcceptTcpClient();
+                using var c = listener.AcceptTcpClient();
                 var got = new byte[8];
                 c.GetStream().ReadExactly(got);
                 c.GetStream().Write("pong"u8);
-                return Encoding.UTF8.GetString(got);
+                var rest = new System.IO.StreamReader(c.GetStream()).ReadToEnd();
+                c.GetStream().Write("bye"u8);
+                return Encoding.UTF8.GetString(got) + rest;
             });
             _lab.Send(Tcp(Ctl, 40011, "127.0.0.1", port, 2000, 0, 0x02));
             uint seq = Seq(FromLan(p => IsTcp(p, port, 40011) && Flags(p) == 0x12, "SYN-ACK")) + 1;
+            // A repeated SYN, as when its SYN-ACK is lost, gets that SYN-ACK again.
+            _lab.Send(Tcp(Ctl, 40011, "127.0.0.1", port, 2000, 0, 0x02));
+            Assert.Equal(seq - 1, Seq(FromLan(p => IsTcp(p, port, 40011) && Flags(p) == 0x12, "repeated SYN-ACK")));
 
             _lab.Send(Tcp(Ctl, 40011, "127.0.0.1", port, 2005, seq, 0x18, "BBBB"));
             FromLan(p => IsTcp(p, port, 40011) && Flags(p) == 0x10 && Ack(p) == 2001, "ACK that points at the gap");
             _lab.Send(Tcp(Ctl, 40011, "127.0.0.1", port, 2001, seq, 0x18, "AAAA"));
-            Assert.Equal("AAAABBBB", lanHost.Result);
             FromLan(p => IsTcp(p, port, 40011) && Flags(p) == 0x10 && Ack(p) == 2009, "ACK of both");
 
             FromLan(p => IsTcp(p, port, 40011) && Text(p, 20) == "pong", "pong");
@@ -126,7 +130,13 @@ namespace Tests
             var resent = _lab.Ctl.Take(p => p[0] == 0x45 && IsTcp(p, port, 40011) && Text(p, 20) == "pong", 2000);
             Assert.NotNull(resent);
             Assert.Equal(seq, Seq(resent!));
-            _lab.Send(Tcp(Ctl, 40011, "127.0.0.1", port, 2009, seq + 4, 0x04));
+            // Data in the FIN's segment is written, the FIN is acknowledged after it, and what the
+            // LAN host sends before it closes still comes back.
+            _lab.Send(Tcp(Ctl, 40011, "127.0.0.1", port, 2009, seq + 4, 0x19, "CCCC"));
+            FromLan(p => IsTcp(p, port, 40011) && Flags(p) == 0x10 && Ack(p) == 2014, "ACK of the FIN and its data");
+            Assert.Equal("AAAABBBBCCCC", lanHost.Result);
+            FromLan(p => IsTcp(p, port, 40011) && Text(p, 20) == "bye", "answer after the FIN");
+            FromLan(p => IsTcp(p, port, 40011) && Flags(p) == 0x11, "FIN once the LAN host closes");
             listener.Stop();
         }
     }
