@@ -386,9 +386,7 @@ namespace EZLink.Services
                     var lanIp = GetLocalIpAddress();
                     var reg = $"REGISTER:{VirtualIp}:{lanIp}:0:{DeviceName}:{DeviceSN}:{ControllerTargetSubnet}:{(IsController ? "1" : "0")}:{AppVersion}";
                     var data = Encoding.UTF8.GetBytes(reg);
-                    var lenBytes = BitConverter.GetBytes(data.Length);
-                    await _stream.WriteAsync(lenBytes, 0, 4);
-                    await _stream.WriteAsync(data, 0, data.Length);
+                    _outgoingChannel.Writer.TryWrite(data);
                     AddLog($"[TCP] Sent registration: {reg}");
                 }
                 catch (Exception ex) { AddLog("[ERROR] Registration failed: " + ex.Message); }
@@ -2277,7 +2275,7 @@ namespace EZLink.Services
                 if (!_udpSessions.TryGetValue(key, out var session))
                 {
                     session = new UdpSession(srcIp, srcPort, destIp, dstPort, SendPacketToServer);
-                    _udpSessions[key] = session;
+                    if (!_udpSessions.TryAdd(key, session)) { session.Dispose(); session = _udpSessions[key]; }
                 }
 
                 byte[] data = new byte[payloadLen];

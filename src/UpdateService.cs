@@ -47,7 +47,8 @@ namespace EZLink.Services
                 response.EnsureSuccessStatusCode();
 
                 var json = await response.Content.ReadAsStringAsync();
-                var root = JsonDocument.Parse(json).RootElement;
+                using var doc = JsonDocument.Parse(json);
+                var root = doc.RootElement;
 
                 // Success true means the service answered with valid JSON, even when there is no
                 // update.

@@ -147,7 +147,7 @@ namespace EZLink.Services
                                         CreateNoWindow = true,
                                         UseShellExecute = false
                                     };
-                                    System.Diagnostics.Process.Start(psi)?.WaitForExit(5000);
+                                    using (var removal = System.Diagnostics.Process.Start(psi)) removal?.WaitForExit(5000);
                                     Thread.Sleep(1000);
                                 }
                                 else
@@ -255,7 +255,7 @@ namespace EZLink.Services
                     RedirectStandardError = true
                 };
                 
-                var process = System.Diagnostics.Process.Start(psi);
+                using var process = System.Diagnostics.Process.Start(psi);
                 process?.WaitForExit(5000);
                 
                 if (process?.ExitCode == 0)
@@ -283,7 +283,7 @@ namespace EZLink.Services
                 UseShellExecute = false,
                 RedirectStandardOutput = true
             };
-            var p = System.Diagnostics.Process.Start(psi);
+            using var p = System.Diagnostics.Process.Start(psi);
             // Waits for netsh with no timeout; a nonzero exit is only logged, and the policy step
             // below still runs.
             p?.WaitForExit();
@@ -306,7 +306,7 @@ namespace EZLink.Services
                 }}
             ";
                 var psi2 = new System.Diagnostics.ProcessStartInfo { FileName = "powershell", Arguments = $"-NoProfile -Command \"{psCommand}\"", CreateNoWindow = true, UseShellExecute = false };
-                System.Diagnostics.Process.Start(psi2)?.WaitForExit(5000);
+                using (var policy = System.Diagnostics.Process.Start(psi2)) policy?.WaitForExit(5000);
                 OnLog?.Invoke($"[VPN] 已优化网络策略 (私有网络/高优先级/防火墙放行)");
             }
             catch (Exception ex)
@@ -426,8 +426,9 @@ namespace EZLink.Services
 
         /// <summary>
         /// The order matters. The flag is cleared first so that new writes return, then the reader
-        /// is cancelled and given up to 1 s, then writers are given up to 50 × 10 ms = 500 ms. Only
-        /// after that is the session ended and the adapter closed.
+        /// is cancelled and waited for, so that it no longer touches the session, then writers are
+        /// given up to 50 × 10 ms = 500 ms. Only after that is the session ended and the adapter
+        /// closed.
         /// </summary>
         public void Stop()
         {
@@ -438,7 +439,7 @@ namespace EZLink.Services
             _cts?.Dispose();
             _cts = null;
 
-            try { _readTask?.Wait(1000); } catch { }
+            try { _readTask?.Wait(); } catch { }
             
             for (int i = 0; i < 50 && _sessionRefCount > 0; i++)
             {
