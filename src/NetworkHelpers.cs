@@ -16,7 +16,6 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Xml.Linq;
 
 namespace EZLink.Services
 {
@@ -249,12 +248,12 @@ namespace EZLink.Services
         {
             LastActive = DateTime.Now;
             byte flags = packet[tcpOffset + 13];
-            // Header fields are big-endian, and ValidateEndian turns them into numeric values.
-            uint seq = ValidateEndian(BitConverter.ToUInt32(packet, tcpOffset + 4));
+            // Header fields are big-endian, and FromNetworkOrder turns them into numeric values.
+            uint seq = FromNetworkOrder(BitConverter.ToUInt32(packet, tcpOffset + 4));
 
             if ((flags & 0x10) != 0) 
             {
-                uint ack = ValidateEndian(BitConverter.ToUInt32(packet, tcpOffset + 8));
+                uint ack = FromNetworkOrder(BitConverter.ToUInt32(packet, tcpOffset + 8));
                 lock (StateLock)
                 {
                     // Drops every buffered segment whose end the ACK covers; the signed difference
@@ -299,7 +298,7 @@ namespace EZLink.Services
                     // repeated SYN opens nothing new; once connected it gets the SYN-ACK again,
                     // with the sequence number just before the first data byte.
                     RemoteSeq = seq + 1;
-                    if (Client == null) Start();
+                    if (Client == null) _ = Start();
                     else if (Stream != null) SendTcpPacket(0x12, null, SynOpts, (SentBuffer.Count > 0 ? SentBuffer.First().Key : LocalSeq) - 1);
                 }
                 return;
@@ -452,16 +451,16 @@ namespace EZLink.Services
         /// </summary>
         private void SendTcpPacket(byte flags, byte[]? payload, byte[]? options = null, uint? overrideSeq = null)
         {
-            // optLen is the TCP header length: 20 plus the options, padded up to a multiple of
+            // headerLen is the TCP header length: 20 plus the options, padded up to a multiple of
             // four. Three option bytes give 23, which pads to 24.
-            int optLen = 20 + (options != null ? options.Length : 0);
+            int headerLen = 20 + (options != null ? options.Length : 0);
             int padLen = 0;
-            if (optLen % 4 != 0) 
+            if (headerLen % 4 != 0) 
             {
-                padLen = 4 - (optLen % 4);
-                optLen += padLen;
+                padLen = 4 - (headerLen % 4);
+                headerLen += padLen;
             }
-            int length = 20 + optLen + (payload != null ? payload.Length : 0);
+            int length = 20 + headerLen + (payload != null ? payload.Length : 0);
             byte[] tcp = new byte[length];
             tcp[0] = 0x45; tcp[2] = (byte)(length >> 8); tcp[3] = (byte)(length & 0xFF);
             tcp[4] = 0x00; tcp[5] = 0x00; tcp[6] = 0x40; tcp[7] = 0x00;
@@ -478,15 +477,15 @@ namespace EZLink.Services
             Array.Copy(aBytes, 0, tcp, tcpOff + 8, 4);
             // The data offset is the header length in 32-bit words, placed in the top nibble. The
             // window is fixed at 0xFFFF.
-            tcp[tcpOff + 12] = (byte)((optLen / 4) << 4); tcp[tcpOff + 13] = flags; tcp[tcpOff + 14] = 0xFF; tcp[tcpOff + 15] = 0xFF;
+            tcp[tcpOff + 12] = (byte)((headerLen / 4) << 4); tcp[tcpOff + 13] = flags; tcp[tcpOff + 14] = 0xFF; tcp[tcpOff + 15] = 0xFF;
             if (options != null) Array.Copy(options, 0, tcp, tcpOff + 20, options.Length);
-            if (payload != null) Array.Copy(payload, 0, tcp, tcpOff + optLen, payload.Length);
+            if (payload != null) Array.Copy(payload, 0, tcp, tcpOff + headerLen, payload.Length);
             // The IP checksum uses the host-order helper and is stored low byte first. The TCP
             // checksum below is summed in network order and stored high byte first, so each keeps
             // its read and write order paired.
             ushort cs = PacketHelper.CalculateChecksum(tcp, 0, 20);
             tcp[10] = (byte)(cs & 0xFF); tcp[11] = (byte)(cs >> 8);
-            int tcpLen = optLen + (payload != null ? payload.Length : 0);
+            int tcpLen = headerLen + (payload != null ? payload.Length : 0);
             // The TCP checksum covers a pseudo-header (both addresses, protocol 6, segment length)
             // and then the segment, whose checksum field is still zero. An odd last byte counts as
             // the high half of a word.
@@ -508,7 +507,7 @@ namespace EZLink.Services
         /// Reverses byte order on little-endian hosts so a big-endian field read by BitConverter
         /// yields its value; bytes 00 00 03 E8 give 1000.
         /// </summary>
-        private uint ValidateEndian(uint val) => BitConverter.IsLittleEndian ? ((val & 0xFF) << 24 | (val & 0xFF00) << 8 | (val & 0xFF0000) >> 8 | (val >> 24) & 0xFF) : val;
+        private uint FromNetworkOrder(uint val) => BitConverter.IsLittleEndian ? ((val & 0xFF) << 24 | (val & 0xFF00) << 8 | (val & 0xFF0000) >> 8 | (val >> 24) & 0xFF) : val;
 
         /// <summary>
         /// Cancelling Cts stops ReadLoop's pending read and the retransmit timer, and closing the
@@ -537,11 +536,11 @@ namespace EZLink.Services
         public CancellationTokenSource Cts = new CancellationTokenSource();
         private volatile bool _disposed = false;
         
-        public UdpSession(string srcIp, int srcPort, string dstIp, int dstPort, Action<byte[]> itemAction)
+        public UdpSession(string srcIp, int srcPort, string dstIp, int dstPort, Action<byte[]> sendPacket)
         {
             SrcEp = new IPEndPoint(IPAddress.Parse(srcIp), srcPort);
             DstEp = new IPEndPoint(IPAddress.Parse(dstIp), dstPort);
-            SendPacket = itemAction;
+            SendPacket = sendPacket;
             Client = new System.Net.Sockets.UdpClient();
             // Connecting fixes the destination for Send and limits received datagrams to those
             // from DstEp.
@@ -578,12 +577,12 @@ namespace EZLink.Services
             byte[] udp = new byte[len];
             udp[0] = 0x45; udp[2] = (byte)(len >> 8); udp[3] = (byte)(len & 0xFF);
             udp[8] = 64; udp[9] = 17;
-            var net = DstEp.Address.GetAddressBytes(); var sharer = SrcEp.Address.GetAddressBytes();
-            Array.Copy(net, 0, udp, 12, 4); Array.Copy(sharer, 0, udp, 16, 4);
+            var srcB = DstEp.Address.GetAddressBytes(); var dstB = SrcEp.Address.GetAddressBytes();
+            Array.Copy(srcB, 0, udp, 12, 4); Array.Copy(dstB, 0, udp, 16, 4);
             int udpStart = 20;
-            var netPort = BitConverter.GetBytes((ushort)DstEp.Port); var sharerPort = BitConverter.GetBytes((ushort)SrcEp.Port);
-            if (BitConverter.IsLittleEndian) { Array.Reverse(netPort); Array.Reverse(sharerPort); }
-            Array.Copy(netPort, 0, udp, udpStart, 2); Array.Copy(sharerPort, 0, udp, udpStart + 2, 2);
+            var srcP = BitConverter.GetBytes((ushort)DstEp.Port); var dstP = BitConverter.GetBytes((ushort)SrcEp.Port);
+            if (BitConverter.IsLittleEndian) { Array.Reverse(srcP); Array.Reverse(dstP); }
+            Array.Copy(srcP, 0, udp, udpStart, 2); Array.Copy(dstP, 0, udp, udpStart + 2, 2);
             var udpLen = (ushort)(8 + payload.Length);
             udp[udpStart + 4] = (byte)(udpLen >> 8); udp[udpStart + 5] = (byte)(udpLen & 0xFF);
             Array.Copy(payload, 0, udp, udpStart + 8, payload.Length);
