@@ -12,7 +12,6 @@ using System.Threading.Channels;
 using System.Threading.Tasks;
 using EZLink.Common;
 using EZLink.Models;
-using System.Collections.Generic;
 using Microsoft.Extensions.Logging;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
@@ -253,7 +252,7 @@ namespace EZLink.Services
 
         private async Task ConnectionLoop(string server, int port)
         {
-            System.Net.NetworkInformation.NetworkChange.NetworkAvailabilityChanged += OnNetworkAvailabilityChanged;
+            NetworkChange.NetworkAvailabilityChanged += OnNetworkAvailabilityChanged;
 
             while (_shouldRun)
             {
@@ -265,9 +264,8 @@ namespace EZLink.Services
                         if (!_shouldRun) break;
                         await ConnectAsync(server, port);
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
-                        _ = ex;
                         ConnectionStatus = "连接失败，5秒后重试...";
                         SafeInvokeStateChanged();
                         await Task.Delay(5000);
@@ -279,12 +277,12 @@ namespace EZLink.Services
                 }
             }
 
-            System.Net.NetworkInformation.NetworkChange.NetworkAvailabilityChanged -= OnNetworkAvailabilityChanged;
+            NetworkChange.NetworkAvailabilityChanged -= OnNetworkAvailabilityChanged;
             ConnectionStatus = "已停止";
             SafeInvokeStateChanged();
         }
 
-        private void OnNetworkAvailabilityChanged(object sender, System.Net.NetworkInformation.NetworkAvailabilityEventArgs e)
+        private void OnNetworkAvailabilityChanged(object sender, NetworkAvailabilityEventArgs e)
         {
             if (!e.IsAvailable)
             {
@@ -458,8 +456,8 @@ namespace EZLink.Services
                 // 快路由转发地址缓存：预先解析网络地址与子网掩码
                 try
                 {
-                    var destBytes = System.Net.IPAddress.Parse(dest).GetAddressBytes();
-                    var maskBytes = System.Net.IPAddress.Parse(mask).GetAddressBytes();
+                    var destBytes = IPAddress.Parse(dest).GetAddressBytes();
+                    var maskBytes = IPAddress.Parse(mask).GetAddressBytes();
                     uint nNet = ((uint)destBytes[0] << 24 | (uint)destBytes[1] << 16 | (uint)destBytes[2] << 8 | destBytes[3]);
                     uint nMask = ((uint)maskBytes[0] << 24 | (uint)maskBytes[1] << 16 | (uint)maskBytes[2] << 8 | maskBytes[3]);
                     _fastRoutes[gateway] = new RouteInfo { NetworkAddress = nNet & nMask, SubnetMask = nMask };
@@ -697,8 +695,7 @@ namespace EZLink.Services
                                         // P2P直连会话建立时，发送一个带 Ticks 的 Ping 包以尽快获得延迟
                                         try
                                         {
-                                            var encoding = System.Text.Encoding.UTF8;
-                                            var buf = encoding.GetBytes($"P2P_PING:{VirtualIp}:{DateTime.UtcNow.Ticks}");
+                                            var buf = Encoding.UTF8.GetBytes($"P2P_PING:{VirtualIp}:{DateTime.UtcNow.Ticks}");
                                             client.Client.SendTo(buf, 0, buf.Length, SocketFlags.None, remote);
                                         }
                                         catch { }
@@ -758,8 +755,7 @@ namespace EZLink.Services
                                     int rdLen = received - ipHl;
                                     byte[] rdPayload = new byte[rdLen];
                                     Buffer.BlockCopy(recvBuffer, ipHl, rdPayload, 0, rdLen);
-                                    string srcIpCopy = pktSrcIp;
-                                    ThreadPool.UnsafeQueueUserWorkItem(_ => OnRemoteDesktopPacket?.Invoke(srcIpCopy, rdPayload), null);
+                                    ThreadPool.UnsafeQueueUserWorkItem(_ => OnRemoteDesktopPacket?.Invoke(pktSrcIp, rdPayload), null);
                                 }
                                 else
                                 {
@@ -956,7 +952,7 @@ namespace EZLink.Services
                     }
                     peer.ClearP2PState();
 
-                    SendControlMessage(peerVip, "RE_PUNCH");
+                    _ = SendControlMessage(peerVip, "RE_PUNCH");
 
                     _ = Task.Run(() => PunchRound(_p2pClient, peer, pubEp, localEp, 10, 100));
                 }
@@ -1075,8 +1071,7 @@ namespace EZLink.Services
                                 {
                                     try
                                     {
-                                        var encoding = System.Text.Encoding.UTF8;
-                                        var buf = encoding.GetBytes($"P2P_PING:{VirtualIp}:{DateTime.UtcNow.Ticks}");
+                                        var buf = Encoding.UTF8.GetBytes($"P2P_PING:{VirtualIp}:{DateTime.UtcNow.Ticks}");
                                         client.Client.SendTo(buf, 0, buf.Length, SocketFlags.None, stalePeer.P2PVerifiedEndpoint);
                                     }
                                     catch { }
@@ -1238,23 +1233,23 @@ namespace EZLink.Services
                     "secu", "fortinet", "cisco", "sonicwall", "pulse secure", "skyline", "pseudo", "loopback", "npcap", "ezlink"
                 };
 
-                foreach (var ni in System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces())
+                foreach (var ni in NetworkInterface.GetAllNetworkInterfaces())
                 {
-                    if (ni.OperationalStatus != System.Net.NetworkInformation.OperationalStatus.Up) continue;
-                    if (ni.NetworkInterfaceType == System.Net.NetworkInformation.NetworkInterfaceType.Loopback ||
-                        ni.NetworkInterfaceType == System.Net.NetworkInformation.NetworkInterfaceType.Tunnel ||
-                        ni.NetworkInterfaceType == System.Net.NetworkInformation.NetworkInterfaceType.Ppp) continue; // 排除回环、隧道与 PPP 网卡
+                    if (ni.OperationalStatus != OperationalStatus.Up) continue;
+                    if (ni.NetworkInterfaceType == NetworkInterfaceType.Loopback ||
+                        ni.NetworkInterfaceType == NetworkInterfaceType.Tunnel ||
+                        ni.NetworkInterfaceType == NetworkInterfaceType.Ppp) continue; // 排除回环、隧道与 PPP 网卡
 
                     string desc = (ni.Description ?? "").ToLowerInvariant();
                     string name = (ni.Name ?? "").ToLowerInvariant();
                     if (vpnKeywords.Any(k => desc.Contains(k) || name.Contains(k))) continue;
 
                     var props = ni.GetIPProperties();
-                    if (!props.GatewayAddresses.Any(g => g.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork && !g.Address.Equals(System.Net.IPAddress.Any))) continue;
+                    if (!props.GatewayAddresses.Any(g => g.Address.AddressFamily == AddressFamily.InterNetwork && !g.Address.Equals(IPAddress.Any))) continue;
 
                     foreach (var addrInfo in props.UnicastAddresses)
                     {
-                        if (addrInfo.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
+                        if (addrInfo.Address.AddressFamily == AddressFamily.InterNetwork)
                         {
                             var bytes = addrInfo.Address.GetAddressBytes();
                             if (bytes.Length == 4)
@@ -1898,7 +1893,7 @@ namespace EZLink.Services
                         var reply = await ping.SendPingAsync("10.8.0.1", 2000);
                         if (reply.Status == IPStatus.Success)
                         {
-                            serverPeer.Latency = reply.RoundtripTime == 0 ? 0 : reply.RoundtripTime;
+                            serverPeer.Latency = reply.RoundtripTime;
                         }
                         else
                         {
@@ -1935,7 +1930,7 @@ namespace EZLink.Services
                     var reply = await ping.SendPingAsync(vip, 1500);
                     if (reply.Status == IPStatus.Success)
                     {
-                        peer.Latency = reply.RoundtripTime == 0 ? 0 : reply.RoundtripTime;
+                        peer.Latency = reply.RoundtripTime;
                         return;
                     }
                     else
@@ -2196,7 +2191,7 @@ namespace EZLink.Services
         private bool HandleProxyTraffic(byte[] packet)
         {
             // Only execute proxy logic on the managed side
-            if (IsController == true) return false;
+            if (IsController) return false;
 
             try
             {
@@ -2245,11 +2240,10 @@ namespace EZLink.Services
                     try
                     {
                         using var ping = new Ping();
-                        string pingTarget = destIp;
-                        var reply = await ping.SendPingAsync(pingTarget, 2000, payload);
+                        var reply = await ping.SendPingAsync(destIp, 2000, payload);
                         if (reply.Status == IPStatus.Success)
                         {
-                            SendIcmpReply(pingTarget, srcIp, icmpIdAndSeq, reply.Buffer);
+                            SendIcmpReply(destIp, srcIp, icmpIdAndSeq, reply.Buffer);
                         }
                     }
                     catch { }
