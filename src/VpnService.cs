@@ -118,7 +118,7 @@ namespace EZLink.Services
                         // base name, such as a name followed by "_1", before the open or create
                         // below.
                         CleanupZombieAdapters();
-                        var tunnelType = _adapterName == "EZLinkCtrlAdapter" ? new Guid("deadbeef-dead-beef-dead-beefdeadbee1") : ADAPTER_GUID;
+                        var adapterGuid = _adapterName == "EZLinkCtrlAdapter" ? new Guid("deadbeef-dead-beef-dead-beefdeadbee1") : ADAPTER_GUID;
 
                         // Opening an existing adapter by name avoids creating a new device; a zero
                         // handle means none could be opened.
@@ -161,7 +161,7 @@ namespace EZLink.Services
                                 OnLog?.Invoke($"[VPN] 清理历史网卡出错 (可忽略): {ex.Message}");
                             }
 
-                            _adapter = Wintun.WintunCreateAdapter(_adapterName, ADAPTER_TYPE, ref tunnelType);
+                            _adapter = Wintun.WintunCreateAdapter(_adapterName, ADAPTER_TYPE, ref adapterGuid);
 
                             // One retry after a 3 s pause; if the retry also returns zero, the
                             // check below throws.
@@ -171,7 +171,7 @@ namespace EZLink.Services
                                 OnLog?.Invoke($"[WARN] 首次创建适配器失败 (LastError={err})，等待系统 PnP 管理器恢复后重试...");
                                 Thread.Sleep(3000);
                                 OnLog?.Invoke("[VPN] PnP 冷却完成，正在重试创建适配器...");
-                                _adapter = Wintun.WintunCreateAdapter(_adapterName, ADAPTER_TYPE, ref tunnelType);
+                                _adapter = Wintun.WintunCreateAdapter(_adapterName, ADAPTER_TYPE, ref adapterGuid);
                             }
                         }
 
@@ -244,11 +244,10 @@ namespace EZLink.Services
         {
             try
             {
-                string baseName = _adapterName;
                 var psi = new System.Diagnostics.ProcessStartInfo
                 {
                     FileName = "powershell",
-                    Arguments = $"-NoProfile -Command \"Get-NetAdapter -Name '{baseName}_*' -ErrorAction SilentlyContinue | Remove-NetAdapter -Confirm:$false\"",
+                    Arguments = $"-NoProfile -Command \"Get-NetAdapter -Name '{_adapterName}_*' -ErrorAction SilentlyContinue | Remove-NetAdapter -Confirm:$false\"",
                     CreateNoWindow = true,
                     UseShellExecute = false,
                     RedirectStandardOutput = true,

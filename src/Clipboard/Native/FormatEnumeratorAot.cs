@@ -16,10 +16,10 @@ namespace EZLink.Services.Clipboard.Native
         [DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         private static extern uint RegisterClipboardFormat(string lpszFormat);
 
+        private List<FORMATETC_AOT> _formats = new List<FORMATETC_AOT>();
         /// <summary>
         /// Index of the next format to return; it ranges from 0 to _formats.Count.
         /// </summary>
-        private List<FORMATETC_AOT> _formats = new List<FORMATETC_AOT>();
         private int _current = 0;
 
         public FormatEnumeratorAot(bool hasFiles)

@@ -23,10 +23,7 @@ namespace EZLink.Services.Clipboard.Native
 
         private const uint GMEM_MOVEABLE = 0x0002;
         private const uint GMEM_ZEROINIT = 0x0040;
-        /// <summary>
-        /// GHND is GMEM_MOVEABLE | GMEM_ZEROINIT: 0x0002 | 0x0040 = 0x0042.
-        /// </summary>
-        private const uint GHND = 0x0042;
+        private const uint GHND = GMEM_MOVEABLE | GMEM_ZEROINIT;
 
         [DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         private static extern uint RegisterClipboardFormat(string lpszFormat);

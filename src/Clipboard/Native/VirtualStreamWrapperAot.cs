@@ -43,7 +43,7 @@ namespace EZLink.Services.Clipboard.Native
                 int read = 0;
                 try
                 {
-                    // If no 手动 Seek was called, 此 reads from current position sequentially.
+                    // Without a Seek, this reads on from the current position.
                     read = _internalStream.Read(buffer, 0, cb);
                     if (read > 0) Marshal.Copy(buffer, 0, (nint)pv, read);
                 }
