@@ -250,6 +250,9 @@ namespace EZLink.Services
             byte flags = packet[tcpOffset + 13];
             // Header fields are big-endian, and FromNetworkOrder turns them into numeric values.
             uint seq = FromNetworkOrder(BitConverter.ToUInt32(packet, tcpOffset + 4));
+            // Payload starts after the TCP header, whose length is the top nibble of byte 12 times
+            // four; 0x50 gives 20.
+            int payloadOffset = tcpOffset + ((packet[tcpOffset + 12] >> 4) * 4);
 
             if ((flags & 0x10) != 0) 
             {
@@ -312,7 +315,7 @@ namespace EZLink.Services
                     // number; once all data before it has arrived, this side acknowledges it. A
                     // FIN ahead of missing data gets an ACK of the current RemoteSeq, and the peer
                     // sends it again with what is missing.
-                    if (payloadLen > 0 && seq == RemoteSeq) ProcessData(packet, tcpOffset + ((packet[tcpOffset + 12] >> 4) * 4), payloadLen);
+                    if (payloadLen > 0 && seq == RemoteSeq) ProcessData(packet, payloadOffset, payloadLen);
                     if (seq + (uint)payloadLen != RemoteSeq) { SendTcpPacket(0x10, null); return; }
                     RemoteSeq++; SendTcpPacket(0x10, null); 
                 }
@@ -333,9 +336,7 @@ namespace EZLink.Services
                     int diff = (int)(seq - RemoteSeq);
                     if (diff == 0)
                     {
-                        // Payload starts after the TCP header, whose length is the top nibble of
-                        // byte 12 times four; 0x50 gives 20.
-                        ProcessData(packet, tcpOffset + ((packet[tcpOffset + 12] >> 4) * 4), payloadLen);
+                        ProcessData(packet, payloadOffset, payloadLen);
                         
                         // After an in-order write, buffered segments are replayed while one starts
                         // exactly at the new RemoteSeq.
@@ -358,7 +359,7 @@ namespace EZLink.Services
                         if (ReorderBuffer.Count < 2000) 
                         {
                             byte[] buf = new byte[payloadLen];
-                            Array.Copy(packet, tcpOffset + ((packet[tcpOffset + 12] >> 4) * 4), buf, 0, payloadLen);
+                            Array.Copy(packet, payloadOffset, buf, 0, payloadLen);
                             if (!ReorderBuffer.ContainsKey(seq)) ReorderBuffer.Add(seq, buf);
                         }
                         SendTcpPacket(0x10, null); 
