@@ -740,8 +740,9 @@ namespace EZLink.Services
                                 continue;
                             }
 
-                            // Packets are taken only from the endpoint of a P2P-verified peer.
-                            if (received >= 20 && Peers.Any(kv => kv.Value.IsP2PVerified && remote.Equals(kv.Value.P2PVerifiedEndpoint)))
+                            // Packets are taken only from a P2P-verified peer's verified, public or LAN endpoint;
+                            // each side may have verified the other over a different one of these paths.
+                            if (received >= 20 && Peers.Any(kv => kv.Value.IsP2PVerified && (remote.Equals(kv.Value.P2PVerifiedEndpoint) || remote.Equals(kv.Value.PublicEndpoint) || remote.Equals(kv.Value.LanEndpoint))))
                             {
                                 string pktSrcIp = $"{recvBuffer[12]}.{recvBuffer[13]}.{recvBuffer[14]}.{recvBuffer[15]}";
                                 if (Peers.TryGetValue(pktSrcIp, out var pktPeer))

@@ -162,7 +162,8 @@ namespace Tests
             }
 
             using var udp = new System.Net.Sockets.UdpClient(0);
-            void Register(int lanPort) => udp.Send(Encoding.UTF8.GetBytes($"REGISTER:{dev.Vip}:127.0.0.1:{lanPort}:dev:dev::0:1.0.0"), System.Net.IPEndPoint.Parse($"127.0.0.1:{lab.Port}"));
+            int udpPort = ((System.Net.IPEndPoint)udp.Client.LocalEndPoint!).Port;
+            void Register(int lanPort) => udp.Send(Encoding.UTF8.GetBytes($"REGISTER:{dev.Vip}:{ctl.LocalIp}:{lanPort}:dev:dev::0:1.0.0"), System.Net.IPEndPoint.Parse($"127.0.0.1:{lab.Port}"));
             System.Collections.Generic.List<string> Answers()
             {
                 udp.Client.ReceiveTimeout = 1000;
@@ -171,7 +172,7 @@ namespace Tests
                 catch (System.Net.Sockets.SocketException) { }
                 return answers;
             }
-            Register(0);
+            Register(udpPort);
             Lab.WaitUntil(() => ctl.Peers.TryGetValue(dev.Vip, out var p) && p.PublicEndpoint != null, "the peer's endpoint from PEER");
             udp.Send(Encoding.UTF8.GetBytes("PUNCH_ACK:" + dev.Vip), System.Net.IPEndPoint.Parse(ctlUdp));
             Lab.WaitUntil(() => ctl.Peers[dev.Vip].IsP2PVerified, "P2P verified");
@@ -184,7 +185,12 @@ namespace Tests
             var answers = Answers();
             Assert.Contains("PUNCH_ACK:" + ctl.VirtualIp, answers);
             Assert.DoesNotContain(answers, a => a.StartsWith("PUNCH:"));
-            Assert.Equal(((System.Net.IPEndPoint)udp.Client.LocalEndPoint!).Port, ctl.Peers[dev.Vip].P2PVerifiedEndpoint.Port);
+            Assert.Equal(udpPort, ctl.Peers[dev.Vip].P2PVerifiedEndpoint.Port);
+            // Verified over its public endpoint, the peer's packets from its LAN endpoint are taken too.
+            var direct = new TaskCompletionSource<string>();
+            ctl.OnRemoteDesktopPacket += (vip, data) => direct.TrySetResult(vip);
+            udp.Send(Packets.Ip(dev.Vip, ctl.VirtualIp, 222, new byte[] { 1 }), new System.Net.IPEndPoint(System.Net.IPAddress.Parse(ctl.LocalIp), System.Net.IPEndPoint.Parse(ctlUdp).Port));
+            Assert.True(direct.Task.Wait(5000));
             // A subnet set after verification still reaches the verified peer with its next PEER.
             ctl.ControllerTargetSubnet = "192.168.77.0/24";
             Register(1);
