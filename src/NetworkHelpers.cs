@@ -147,8 +147,9 @@ namespace EZLink.Services
         
         public object BufferLock = new object();
         /// <summary>
-        /// StateLock guards the sequence numbers, SentBuffer, ReorderBuffer and the duplicate-ACK
-        /// count. Every SendTcpPacket call is made while holding it.
+        /// StateLock guards the sequence numbers, SentBuffer, ReorderBuffer, the peer's window and
+        /// the duplicate-ACK count. Every SendTcpPacket call is made while holding it, and ReadLoop
+        /// waits on it for the ACKs that HandlePacket pulses.
         /// </summary>
         public object StateLock = new object();
         
@@ -158,6 +159,13 @@ namespace EZLink.Services
         /// </summary>
         private uint _lastAckReceived = 0;
         private int _dupAckCount = 0;
+
+        /// <summary>
+        /// The window the peer last advertised, in bytes past RemoteAck, and the shift that option
+        /// 3 (window scale) of its SYN gave for the windows of its ACKs.
+        /// </summary>
+        private uint _peerWindow = 0;
+        private int _windowScale = 0;
         
         /// <summary>
         /// Lets Dispose run its body only once, even when several paths close the session.
@@ -192,10 +200,12 @@ namespace EZLink.Services
                     SendTcpPacket(0x12, null, SynOpts); 
                     // The SYN-ACK uses one sequence number, so data starts one past it.
                     LocalSeq++; 
+                    RemoteAck = LocalSeq;
                 }
                 
-                // ReadLoop is not awaited. It and the timer below both stop when Cts is cancelled.
-                _ = ReadLoop();
+                // ReadLoop runs on a task of its own, as it may block waiting for the peer's ACKs,
+                // and is not awaited. It and the timer below both stop when Cts is cancelled.
+                _ = Task.Run(ReadLoop);
 
                 // Checks once a second and resends only the oldest unacknowledged segment, with
                 // its original sequence number. A resend happens when nothing has come from the
@@ -259,6 +269,8 @@ namespace EZLink.Services
                 uint ack = FromNetworkOrder(BitConverter.ToUInt32(packet, tcpOffset + 8));
                 lock (StateLock)
                 {
+                    RemoteAck = ack; _peerWindow = (uint)(packet[tcpOffset + 14] << 8 | packet[tcpOffset + 15]) << _windowScale;
+                    Monitor.PulseAll(StateLock);
                     // Drops every buffered segment whose end the ACK covers; the signed difference
                     // survives sequence wraparound. A segment at 1000 of 1400 bytes ends at 2400,
                     // so ACK 2400 removes it, while ACK 2399 stops the scan, since later keys end
@@ -299,8 +311,12 @@ namespace EZLink.Services
                     // The peer's SYN uses one sequence number, so the next expected byte is seq +
                     // 1. Start is not awaited and carries on connecting in the background. A
                     // repeated SYN opens nothing new; once connected it gets the SYN-ACK again,
-                    // with the sequence number just before the first data byte.
+                    // with the sequence number just before the first data byte. The SYN's own
+                    // window is not scaled; its option 3 scales the windows of later ACKs.
                     RemoteSeq = seq + 1;
+                    _peerWindow = (uint)(packet[tcpOffset + 14] << 8 | packet[tcpOffset + 15]);
+                    for (int o = tcpOffset + 20; o + 2 < payloadOffset && packet[o] != 0; o += packet[o] == 1 ? 1 : Math.Max(2, (int)packet[o + 1]))
+                        if (packet[o] == 3) _windowScale = packet[o + 2];
                     if (Client == null) _ = Start();
                     else if (Stream != null) SendTcpPacket(0x12, null, SynOpts, (SentBuffer.Count > 0 ? SentBuffer.First().Key : LocalSeq) - 1);
                 }
@@ -392,9 +408,10 @@ namespace EZLink.Services
         }
 
         /// <summary>
-        /// Copies bytes from the real server to the peer. The read size shrinks as unacknowledged
-        /// segments pile up: over 500 reads 4096 bytes, over 200 reads 16384, otherwise 65536. A
-        /// zero-byte read or any error ends the loop with a FIN and Dispose.
+        /// Copies bytes from the real server to the peer, within the window the peer advertises. The
+        /// read size shrinks as unacknowledged segments pile up: over 500 reads 4096 bytes, over
+        /// 200 reads 16384, otherwise 65536. A zero-byte read or any error ends the loop with a
+        /// FIN, and Dispose follows once all that was sent is acknowledged or the session ends.
         /// </summary>
         private async Task ReadLoop()
         {
@@ -423,6 +440,9 @@ namespace EZLink.Services
                         
                         lock (StateLock)
                         {
+                            // A segment goes out only while the unacknowledged bytes, itself
+                            // included, stay within the peer's window; each ACK wakes the wait.
+                            while ((int)(LocalSeq + (uint)len - RemoteAck) > _peerWindow && !_disposed) Monitor.Wait(StateLock, 100);
                             SendTcpPacket(0x18, seg); 
                             // Each segment is sent with the current LocalSeq and kept under that
                             // key for retransmission unless 5000 are already held. LocalSeq moves
@@ -441,6 +461,8 @@ namespace EZLink.Services
             lock (StateLock)
             {
                 SendTcpPacket(0x11, null); 
+                // The retransmission keeps running until the peer has acknowledged every segment.
+                while (SentBuffer.Count > 0 && !_disposed) Monitor.Wait(StateLock, 100);
             }
             Dispose();
         }

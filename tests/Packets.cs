@@ -20,12 +20,12 @@ namespace Tests
             return p;
         }
 
-        public static byte[] Tcp(string src, int sport, string dst, int dport, uint seq, uint ack, byte flags, string data = "")
+        public static byte[] Tcp(string src, int sport, string dst, int dport, uint seq, uint ack, byte flags, string data = "", int window = 0xFFFF)
         {
             var payload = Encoding.UTF8.GetBytes(data);
             var tcp = new byte[20 + payload.Length];
             Put16(tcp, 0, sport); Put16(tcp, 2, dport); Put32(tcp, 4, seq); Put32(tcp, 8, ack);
-            tcp[12] = 0x50; tcp[13] = flags; tcp[14] = 0xFF; tcp[15] = 0xFF;
+            tcp[12] = 0x50; tcp[13] = flags; Put16(tcp, 14, window);
             payload.CopyTo(tcp, 20);
             return Ip(src, dst, 6, tcp);
         }

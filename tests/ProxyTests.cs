@@ -94,7 +94,7 @@ namespace Tests
         }
 
         [Fact]
-        public void TcpSessionReordersResendsOnDuplicateAcksAndResetsFailedConnects()
+        public void TcpSessionReordersKeepsToThePeersWindowResendsOnDuplicateAcksAndResetsFailedConnects()
         {
             int closed = Lab.FreePort();
             _lab.Send(Tcp(Ctl, 40010, "127.0.0.1", closed, 500, 0, 0x02));
@@ -137,6 +137,41 @@ namespace Tests
             Assert.Equal("AAAABBBBCCCC", lanHost.Result);
             FromLan(p => IsTcp(p, port, 40011) && Text(p, 20) == "bye", "answer after the FIN");
             FromLan(p => IsTcp(p, port, 40011) && Flags(p) == 0x11, "FIN once the LAN host closes");
+            listener.Stop();
+
+            // A peer whose SYN has no window scale and whose ACKs advertise 2800 bytes gets no more
+            // than that until its next ACK, and every byte; once the LAN host has closed, the last
+            // segment, left unacknowledged, is sent again.
+            var bulk = new byte[10000];
+            Random.Shared.NextBytes(bulk);
+            listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            _ = Task.Run(() => { using var c = listener.AcceptTcpClient(); c.GetStream().Write(bulk); });
+            _lab.Send(Tcp(Ctl, 40012, "127.0.0.1", port, 3000, 0, 0x02, window: 2800));
+            seq = Seq(FromLan(p => IsTcp(p, port, 40012) && Flags(p) == 0x12, "SYN-ACK")) + 1;
+            _lab.Send(Tcp(Ctl, 40012, "127.0.0.1", port, 3001, seq, 0x10, window: 2800));
+            var got = new System.IO.MemoryStream();
+            uint acked = seq;
+            byte[]? last = null;
+            for (var end = DateTime.Now.AddSeconds(20); DateTime.Now < end;)
+            {
+                var p = _lab.Ctl.Take(p => p[0] == 0x45 && IsTcp(p, port, 40012), 500);
+                if (p == null)
+                {
+                    if (acked != seq + got.Length) _lab.Send(Tcp(Ctl, 40012, "127.0.0.1", port, 3001, acked = seq + (uint)got.Length, 0x10, window: 2800));
+                    continue;
+                }
+                if (Flags(p) == 0x11) break;
+                Assert.Equal(seq + got.Length, Seq(p));
+                Assert.True(Seq(p) + (p.Length - 40) - acked <= 2800, "data beyond the window");
+                got.Write(p, 40, p.Length - 40);
+                last = p;
+            }
+            Assert.Equal(bulk, got.ToArray());
+            _lab.Send(Tcp(Ctl, 40012, "127.0.0.1", port, 3001, Seq(last!), 0x10, window: 2800));
+            Assert.Equal(Seq(last!), Seq(FromLan(p => IsTcp(p, port, 40012) && Flags(p) == 0x18, "the last segment sent again")));
+            _lab.Send(Tcp(Ctl, 40012, "127.0.0.1", port, 3001, seq + (uint)got.Length + 1, 0x10, window: 2800));
             listener.Stop();
         }
     }
