@@ -263,13 +263,14 @@ namespace EZLink.Services
             // Payload starts after the TCP header, whose length is the top nibble of byte 12 times
             // four; 0x50 gives 20.
             int payloadOffset = tcpOffset + ((packet[tcpOffset + 12] >> 4) * 4);
+            uint window = (uint)(packet[tcpOffset + 14] << 8 | packet[tcpOffset + 15]);
 
             if ((flags & 0x10) != 0) 
             {
                 uint ack = FromNetworkOrder(BitConverter.ToUInt32(packet, tcpOffset + 8));
                 lock (StateLock)
                 {
-                    RemoteAck = ack; _peerWindow = (uint)(packet[tcpOffset + 14] << 8 | packet[tcpOffset + 15]) << _windowScale;
+                    RemoteAck = ack; _peerWindow = window << _windowScale;
                     Monitor.PulseAll(StateLock);
                     // Drops every buffered segment whose end the ACK covers; the signed difference
                     // survives sequence wraparound. A segment at 1000 of 1400 bytes ends at 2400,
@@ -314,7 +315,7 @@ namespace EZLink.Services
                     // with the sequence number just before the first data byte. The SYN's own
                     // window is not scaled; its option 3 scales the windows of later ACKs.
                     RemoteSeq = seq + 1;
-                    _peerWindow = (uint)(packet[tcpOffset + 14] << 8 | packet[tcpOffset + 15]);
+                    _peerWindow = window;
                     for (int o = tcpOffset + 20; o + 2 < payloadOffset && packet[o] != 0; o += packet[o] == 1 ? 1 : Math.Max(2, (int)packet[o + 1]))
                         if (packet[o] == 3) _windowScale = packet[o + 2];
                     if (Client == null) _ = Start();
