@@ -29,6 +29,8 @@ namespace EZLink
             ui.OnShowModal += (title, message, onClose) => { Console.WriteLine($"[modal] {title}\n{message}"); onClose?.Invoke(); };
             net.OnLogEntryAdded += e => Console.WriteLine($"{e.Time} [{e.Type}] {e.Message}");
             net.OnNetworkEvent += (kind, data) => ui.ShowToast("network " + kind, data, kind == "ERROR" || kind == "RESET" ? "error" : "info");
+            // A RESET before the connection is up is the server refusing the network at HELLO: join none on the next attempt, as NET_RESET does.
+            net.OnNetworkEvent += (kind, data) => { if (kind == "RESET" && !net.IsConnected) net.ActiveNetworkId = ""; };
             net.OnRemoteDesktopPacket += (vip, data) => Console.WriteLine($"[rd] {vip}: {Encoding.UTF8.GetString(data)}");
 
             var update = await new UpdateService().CheckUpdateAsync(net.IsController ? GlobalVariable.ControllerVer : GlobalVariable.ManagedVer);
